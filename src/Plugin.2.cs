@@ -13,6 +13,7 @@ using UnityEngine.SceneManagement;
 using Unity.Collections;
 using Unity.Netcode;
 using ModelReplacement;
+using GameNetcodeStuff;
 
 namespace ZenreVex {
  [BepInPlugin("local.weldaria.suits", "ZZZ Weldaria", "1.0.5")]
@@ -81,6 +82,7 @@ namespace ZenreVex {
    ZenreVexAvailability.Install(harmony);
    WeldariaLightingControl.Install(harmony);
    WeldariaFootAlignmentPatch.Install(harmony);
+   WeldariaPlayerHeight.Install(harmony);
    Logger.LogInfo("Registered three Weldaria Dan suits. Unified body-face toon build.");
   }
 
@@ -159,6 +161,7 @@ namespace ZenreVex {
    replacementModel.AddComponent<WeldariaInkOutline>();
    replacementModel.AddComponent<WeldariaRenderDiagnostics>();
    replacementModel.AddComponent<WeldariaRuntimeMotionAudit>();
+   WeldariaPlayerHeight.Attach(controller, this, replacementModel);
   }
  }
  public class FeatheredMurmurs:WeldariaBody{protected override string Asset=>"Weldaria_FeatheredMurmurs";}

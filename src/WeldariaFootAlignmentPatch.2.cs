@@ -11,7 +11,7 @@ namespace ZenreVex
         public static void Install(Harmony h)
         {
             h.Patch(
-                AccessTools.Method(typeof(AvatarBodyUpdater.AvatarUpdater), "UpdateModel"),
+                AccessTools.Method(typeof(ModelReplacement.AvatarBodyUpdater.AvatarUpdater), "UpdateModel"),
                 postfix: new HarmonyMethod(typeof(WeldariaFootAlignmentPatch), "AfterPose"));
         }
         static void AfterPose(GameObject ___replacement, SkinnedMeshRenderer ___playerModelRenderer)
