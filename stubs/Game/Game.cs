@@ -1,4 +1,4 @@
-// Stand-in for the game (Lethal Company's Assembly-CSharp): the player controller, the round with its
+// Stand-in for the game's own code: the player controller, the round with its
 // unlockables, enemies and items. Plain behaviour so the plug-in's code runs here.
 // Methods that the plug-in patches are real, non-inlined methods doing their plain part.
 // Stand-in only: PlayerControllerB.walkVelocity (metres per second, world space) and turnSpeed (degrees per

@@ -1,4 +1,4 @@
-// Stand-in for the game (Lethal Company): the host's part of a round, which the game itself does from its
+// Stand-in for the game: the host's part of a round, which the game itself does from its
 // scenes and network spawns. Stand-in only:
 //   StartOfRound GameHost.CreateRound()                          the round object (its Start runs on the next
 //                                                                frame) and the voice chat module.

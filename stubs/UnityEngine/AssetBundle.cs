@@ -8,7 +8,7 @@
 //   texture NAME W H [member=value ...]      a blank RGBA32 Texture2D, e.g. wrapMode=Clamp
 //   material NAME SHADER [member=value ...]  new Material(Shader.Find(SHADER)); body lines:
 //     float P v | color P r g b a | vector P x y z w | texture P TEXTURE | keyword K
-//   mesh NAME                                body lines (several of a kind append):
+//   mesh NAME [member=value ...]             e.g. bindposes=[...]; body lines (several of a kind append):
 //     v x y z ...        vertices             n x y z ...   normals
 //     c r g b a ...      colours              w b:w,b:w ... bone weights, one token per vertex
 //     t S i j k ...      triangles of submesh S (subMeshCount = highest S + 1)
@@ -28,6 +28,7 @@
 // short names in UnityEngine. When a prefab is complete, each SkinnedMeshRenderer whose mesh has no
 // bind poses gets them from the authored pose (bone.worldToLocalMatrix * renderer.localToWorldMatrix).
 // Every GameObject of a prefab is an asset (isAsset): it gets no messages. CRCs are not checked.
+// RecompressAssetBundleAsync checks the first line and writes the same content to its new file.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -126,6 +127,7 @@ namespace UnityEngine
                     {
                         Debug.LogError("Failed to read data for the AssetBundle '" + name + "': " + e.Message);
                         foreach (var asset in bundle.assets) if (asset) DestroyImmediate(asset);
+                        DestroyImmediate(bundle);
                     }
                 }
             }
@@ -189,6 +191,7 @@ namespace UnityEngine
                             break;
                         case "mesh":
                             mesh = new Mesh { name = words[1] };
+                            Assign(mesh, rest, true);
                             vertices = new List<Vector3>(); normals = new List<Vector3>(); colors = new List<Color>();
                             weights = new List<BoneWeight>(); triangles = new SortedDictionary<int, List<int>>();
                             shapes = new List<KeyValuePair<string, Dictionary<int, Vector3>>>();
@@ -222,7 +225,7 @@ namespace UnityEngine
 
             void MeshLine(string[] w)
             {
-                var f = w.Skip(1).Select(Float).ToArray();
+                var f = "vnc".Contains(w[0]) ? w.Skip(1).Select(Float).ToArray() : null;
                 switch (w[0])
                 {
                     case "v": for (int i = 0; i + 2 < f.Length; i += 3) vertices.Add(new Vector3(f[i], f[i + 1], f[i + 2])); break;
