@@ -22,7 +22,7 @@ public static class WeldariaLightingControl
 
     public static void Install(Harmony harmony)
     {
-        var patch = new HarmonyMethod(typeof(WeldariaLightingControl), nameof(AfterLateUpdate));
+        var patch = new HarmonyMethod(typeof(WeldariaLightingControl), nameof(AfterLateUpdate)) { priority = Priority.Low };
         harmony.Patch(AccessTools.Method(typeof(PlayerControllerB), "LateUpdate"), postfix: patch);
     }
 

@@ -7,6 +7,7 @@
 //   int GameHost.PutInSuit(PlayerControllerB player, string suitName)   wears the unlockable of that name
 //                                                                (any casing); returns its suit id.
 //   MaskedPlayerEnemy GameHost.SpawnMaskedEnemy(Vector3 position) a masked enemy with three LOD renderers.
+//   GrabbableObject GameHost.SpawnItem(Vector3 position)         an unheld item lying at position.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,6 +48,7 @@ namespace GameNetcodeStuff
             var container = Child(player.transform, "CameraContainer", new Vector3(0f, 1.65f, 0f));
             player.cameraContainerTransform = container;
             player.gameplayCamera = Child(container, "MainCamera", Vector3.zero).gameObject.AddComponent<Camera>();
+            player.gameplayCamera.gameObject.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
             // Only the local player's camera renders, as in the game.
             player.gameplayCamera.enabled = local;
             player.helmetLight = Child(player.gameplayCamera.transform, "HelmetLight", new Vector3(0f, 0.1f, 0.1f)).gameObject.AddComponent<Light>();
@@ -86,6 +88,13 @@ namespace GameNetcodeStuff
             return enemy;
         }
 
+        public static GrabbableObject SpawnItem(Vector3 position)
+        {
+            var item = new GameObject("GrabbableObject").AddComponent<GrabbableObject>();
+            item.transform.position = position;
+            return item;
+        }
+
         static Transform Child(Transform parent, string name, Vector3 localPosition)
         {
             var t = new GameObject(name).transform;
@@ -94,8 +103,8 @@ namespace GameNetcodeStuff
             return t;
         }
 
-        // The employee rig: a plain humanoid chain about 1.8 m tall, standing at its owner's origin and facing +z,
-        // with every local rotation at identity at rest.
+        // The employee rig: a plain humanoid chain about 1.8 m tall, standing at its owner's origin and facing +z
+        // (so its left side is at -x, as in Unity), with every local rotation at identity at rest.
         static IEnumerable<(string name, string parent, Vector3 local)> Rig()
         {
             yield return ("spine", null, new Vector3(0f, 1f, 0f));
@@ -104,7 +113,7 @@ namespace GameNetcodeStuff
             yield return ("spine.003", "spine.002", new Vector3(0f, 0.15f, 0f));
             yield return ("spine.004", "spine.003", new Vector3(0f, 0.12f, 0f));
             yield return ("head", "spine.004", new Vector3(0f, 0.1f, 0f));
-            foreach (var (s, x) in new[] { ("L", 1f), ("R", -1f) })
+            foreach (var (s, x) in new[] { ("L", -1f), ("R", 1f) })
             {
                 yield return ("thigh." + s, "spine", new Vector3(0.1f * x, -0.05f, 0f));
                 yield return ("shin." + s, "thigh." + s, new Vector3(0f, -0.45f, 0f));

@@ -92,7 +92,8 @@ namespace ModelReplacement.AvatarBodyUpdater
         public Vector3 rootScale = Vector3.one;
     }
 
-    // Plain posing: each humanoid bone of the model turns by its employee bone's change of world rotation since
+    // Plain posing: the model's hips go to the employee's root bone (spine), as the real updater puts them each
+    // frame; each humanoid bone of the model turns by its employee bone's change of world rotation since
     // the updater was built; the model's root takes OffsetBuilder.rootScale.
     public class AvatarUpdater
     {
@@ -101,6 +102,7 @@ namespace ModelReplacement.AvatarBodyUpdater
         readonly List<(Transform model, Transform employee, Quaternion modelStart, Quaternion employeeStart)> pairs =
             new List<(Transform, Transform, Quaternion, Quaternion)>();
         readonly OffsetBuilder offset;
+        readonly Transform hips, employeeRoot;
 
         public AvatarUpdater(SkinnedMeshRenderer playerModelRenderer, GameObject replacement)
         {
@@ -116,6 +118,8 @@ namespace ModelReplacement.AvatarBodyUpdater
                 var m = animator.GetBoneTransform(bone);
                 if (m && employee.TryGetValue(name, out var e)) pairs.Add((m, e, m.rotation, e.rotation));
             }
+            hips = animator.GetBoneTransform(HumanBodyBones.Hips);
+            employee.TryGetValue("spine", out employeeRoot);
         }
 
         // Parents come before their children, so each bone is set after the bones above it.
@@ -146,6 +150,7 @@ namespace ModelReplacement.AvatarBodyUpdater
         {
             if (!replacement || !playerModelRenderer) return;
             if (offset) replacement.transform.localScale = offset.rootScale;
+            if (hips && employeeRoot) hips.position = employeeRoot.position;
             foreach (var (model, employee, modelStart, employeeStart) in pairs)
                 if (model && employee) model.rotation = employee.rotation * Quaternion.Inverse(employeeStart) * modelStart;
         }
