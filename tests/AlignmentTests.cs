@@ -3,22 +3,13 @@ using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
+using static ZenreVex.Tests.World;
 using ZenreVex.Example;
 
 namespace ZenreVex.Tests
 {
     public class AlignmentTests
     {
-        static Transform Bone(Component c, string name) => c.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-
-        static (PlayerControllerB player, GameObject model) Worn(string suit = "Weldaria Moonlight Whispers")
-        {
-            Host.Start(Host.TempRoot());
-            Host.StartSession();
-            var player = Host.Wear(GameHost.SpawnPlayer(true), suit);
-            return (player, player.GetComponent<WeldariaBody>().replacementModel);
-        }
-
         // Lower model sole minus the lower of the player's soles (EmployeeSoleReference offsets in its foot space).
         static float SoleGap(PlayerControllerB player, GameObject model, out bool leftLower)
         {

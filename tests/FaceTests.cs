@@ -3,6 +3,7 @@ using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
+using static ZenreVex.Tests.World;
 using ZenreVex.Example;
 
 namespace ZenreVex.Tests
@@ -10,16 +11,7 @@ namespace ZenreVex.Tests
     public class FaceTests
     {
         // A session with the local player wearing Moonlight Whispers, standing at the origin facing +z.
-        static (PlayerControllerB local, GameObject model) Worn()
-        {
-            Host.Start(Host.TempRoot());
-            Host.StartSession();
-            var local = Host.Wear(GameHost.SpawnPlayer(true), "Weldaria Moonlight Whispers");
-            Host.Frames(2);
-            return (local, local.GetComponent<WeldariaBody>().replacementModel);
-        }
 
-        static Transform Bone(GameObject model, string name) => model.GetComponentsInChildren<Transform>().First(t => t.name == name);
         static SkinnedMeshRenderer Face(GameObject model) => model.GetComponentsInChildren<SkinnedMeshRenderer>().First(r => r.name.EndsWith("_BodyFace"));
         static float Shape(SkinnedMeshRenderer face, string name) =>
             face.GetBlendShapeWeight(Enumerable.Range(0, face.sharedMesh.blendShapeCount).First(i => face.sharedMesh.GetBlendShapeName(i).EndsWith(name)));

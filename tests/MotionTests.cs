@@ -3,26 +3,19 @@ using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
+using static ZenreVex.Tests.World;
 using ZenreVex.Example;
 
 namespace ZenreVex.Tests
 {
     public class MotionTests
     {
-        static Transform Bone(GameObject model, string name) => model.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
         static Transform[] Bones(GameObject model, params string[] names) => names.Select(n => Bone(model, n)).ToArray();
         static Quaternion[] Turns(Transform[] bones) => bones.Select(b => b.localRotation).ToArray();
         // The largest turn of the bones away from the given local rotations, in degrees.
         static float Swing(Transform[] bones, Quaternion[] rest) => bones.Select((b, i) => Quaternion.Angle(rest[i], b.localRotation)).Max();
         static (Vector3, Quaternion)[] Pose(GameObject model) => model.GetComponentsInChildren<Transform>().Select(t => (t.localPosition, t.localRotation)).ToArray();
 
-        static (PlayerControllerB player, GameObject model) Worn(string suit)
-        {
-            Host.Start(Host.TempRoot());
-            Host.StartSession();
-            var player = Host.Wear(GameHost.SpawnPlayer(true), suit);
-            return (player, player.GetComponent<WeldariaBody>().replacementModel);
-        }
 
         static void Walk(PlayerControllerB player, int frames, Action each = null)
         {

@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 using Xunit;
+using static ZenreVex.Tests.World;
 using ZenreVex.Example;
 using F = UnityEngine.Rendering.HighDefinition.FrameSettingsField;
 using Object = UnityEngine.Object;
@@ -19,15 +20,7 @@ namespace ZenreVex.Tests
     public class RenderTests
     {
         const string MW = "MoonlightWhispers_";
-        static PlayerControllerB Player;
 
-        static GameObject Worn()
-        {
-            Host.Start(Host.TempRoot());
-            Host.StartSession();
-            Player = Host.Wear(GameHost.SpawnPlayer(true), "Weldaria Moonlight Whispers");
-            return Player.GetComponent<BodyReplacementBase>().replacementModel;
-        }
 
         static GameObject Prefab(string name) => ((AssetBundle)typeof(Plugin)
             .GetField("Bundle", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).LoadAsset<GameObject>("Weldaria_" + name);
@@ -40,7 +33,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void OutfitIsPreparedAtLoad()
         {
-            var model = Worn();
+            var (player, model) = Worn();
             // Material states: alpha-textured transparent blends, no depth or shadows; cutout, opaque; forward only.
             var lace = Mat(model, MW + "Lace_01");
             Assert.Equal((3000, 0f, 0f, 5f, 10f, 1f, 10f), (lace.renderQueue, lace.GetFloat("_ZWrite"), lace.GetFloat("_TransparentZWrite"),
@@ -125,7 +118,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void StockingEdgePatchChecks()
         {
-            var model = Worn();
+            var (player, model) = Worn();
             var prefab = Prefab("MoonlightWhispers");
             var corrected = R(model, "Legs").sharedMaterials[0].GetTexture("_MainTex");
             // A copy reuses the atlases already built; other models are left alone; a copy missing a layer throws.
@@ -160,7 +153,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void InkCopiesFollowTheirSources()
         {
-            var model = Worn();
+            var (player, model) = Worn();
             // Eligible renderers get one ink child; eyes, veil and sheer, with no eligible opaque submesh, get none.
             foreach (var name in new[] { "BodyFace", "Wings", "Headpiece", "Dress", "Legs" })
                 Assert.Single(R(model, name).transform.Cast<Transform>(), t => t.name == "ZZZ Ink");
@@ -217,7 +210,7 @@ namespace ZenreVex.Tests
         [Fact]
         public void RenderHooksAndAudits()
         {
-            var model = Worn();
+            var (player, model) = Worn();
             Host.Frames(185);
             // The toon face frame reaches the body's property block each frame, beside what else is there.
             var face = R(model, "BodyFace");
@@ -225,7 +218,7 @@ namespace ZenreVex.Tests
             face.GetPropertyBlock(block);
             block.SetFloat("_Keep", 2f);
             face.SetPropertyBlock(block);
-            Player.transform.position = new Vector3(3f, 0f, 1f);
+            player.transform.position = new Vector3(3f, 0f, 1f);
             Host.Frames(1);
             face.GetPropertyBlock(block);
             var frame = Find<Transform>(model, "ZZZ_FaceFrame");
@@ -236,7 +229,7 @@ namespace ZenreVex.Tests
             Assert.Equal((1f, 2f), (block.GetFloat("_ZZZFaceFrameValid"), block.GetFloat("_Keep")));
 
             // The game camera renders with transparent objects and the prepass forced on, and is put back after.
-            var data = Player.gameplayCamera.GetComponent<HDAdditionalCameraData>();
+            var data = player.gameplayCamera.GetComponent<HDAdditionalCameraData>();
             data.renderingPathCustomFrameSettings.SetEnabled(F.TransparentObjects, false);
             data.renderingPathCustomFrameSettings.SetEnabled(F.TransparentPrepass, false);
             string State() => string.Join(" ", new[] { data.customRenderingSettings }.Concat(new[] { F.TransparentObjects, F.TransparentPrepass }
@@ -249,7 +242,7 @@ namespace ZenreVex.Tests
                 Host.Frames(1);
                 Assert.Equal("False False False False False", State());
                 // Another suit removes the last body: the hooks go and the camera renders as it is.
-                GameHost.PutInSuit(Player, StartOfRound.Instance.unlockablesList.unlockables[0].unlockableName);
+                GameHost.PutInSuit(player, StartOfRound.Instance.unlockablesList.unlockables[0].unlockableName);
                 Host.Frames(3);
             }
             finally { RenderPipelineManager.beginCameraRendering -= watch; }
