@@ -20,7 +20,6 @@ namespace BepInEx
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
         public static string CachePath { get; private set; }
-        public static string PluginPath { get; private set; }
 
         static Paths() => SetRoot(AppContext.BaseDirectory);
 
@@ -30,7 +29,6 @@ namespace BepInEx
             BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
             CachePath = Path.Combine(BepInExRootPath, "cache");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
         }
     }
 
@@ -53,7 +51,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
@@ -67,7 +65,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -79,7 +76,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException(
-                "Can't create an instance of " + GetType().FullName + " because it inherits from BaseUnityPlugin and the BepInPlugin attribute is missing.");
+                GetType().FullName + " has no BepInPlugin attribute, so it is not started as a plug-in.");
             Logger = Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
@@ -106,7 +103,7 @@ namespace BepInEx.Bootstrap
                 if (meta == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                 if (PluginInfos.ContainsKey(meta.GUID) || found.ContainsKey(meta.GUID))
                 {
-                    log.LogWarning("Skipping [" + meta.Name + " " + meta.Version + "] because a plugin with the GUID " + meta.GUID + " is already loaded");
+                    log.LogWarning(meta.Name + " " + meta.Version + " is left out: its GUID " + meta.GUID + " is taken");
                     continue;
                 }
                 found[meta.GUID] = (type, meta, type.GetCustomAttributes<BepInDependency>().ToArray());
@@ -130,7 +127,7 @@ namespace BepInEx.Bootstrap
                     .Select(d => d.DependencyGUID).ToArray();
                 if (missing.Length > 0)
                 {
-                    log.LogError("Could not load [" + meta.Name + " " + meta.Version + "] because it has missing dependencies: " + string.Join(", ", missing));
+                    log.LogError(meta.Name + " " + meta.Version + " is not started; it needs " + string.Join(", ", missing));
                     continue;
                 }
                 if (!ManagerObject)
@@ -138,12 +135,12 @@ namespace BepInEx.Bootstrap
                     ManagerObject = new GameObject("BepInEx_Manager");
                     UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
                 }
-                log.LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
-                var info = new PluginInfo { Metadata = meta };
+                log.LogInfo("Starting " + meta.Name + " " + meta.Version);
+                var info = new PluginInfo();
                 PluginInfos[guid] = info;
                 info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
             }
-            log.LogInfo("Chainloader startup complete");
+            log.LogInfo("All plug-ins started");
         }
     }
 }

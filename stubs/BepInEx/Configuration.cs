@@ -20,22 +20,17 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -44,9 +39,9 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be higher than minValue");
+            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("The range ends below its start.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -58,7 +53,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + ConfigFile.ToText(MinValue) + " to " + ConfigFile.ToText(MaxValue);
     }
 
@@ -88,7 +82,7 @@ namespace BepInEx.Configuration
             try { BoxedValue = ConfigFile.FromText(value, SettingType); }
             catch (Exception e)
             {
-                Logging.Logger.CreateLogSource("BepInEx").LogWarning("Config value of setting \"" + Definition.Section + "." + Definition.Key + "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value);
+                Logging.Logger.CreateLogSource("BepInEx").LogWarning("Ignored the saved value \"" + value + "\" of " + Definition.Section + "." + Definition.Key + ": " + e.Message);
             }
         }
 
@@ -141,9 +135,6 @@ namespace BepInEx.Configuration
         bool reloading;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -166,7 +157,7 @@ namespace BepInEx.Configuration
                 orphans.Remove((section, key));
                 entry.SetSerializedValue(saved);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -225,7 +216,7 @@ namespace BepInEx.Configuration
 
         internal void Changed()
         {
-            if (SaveOnConfigSet && !reloading) Save();
+            if (!reloading) Save();
         }
 
         internal static string ToText(object value) =>

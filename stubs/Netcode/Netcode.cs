@@ -15,12 +15,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4, AudioKernel = 5 }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Reliable, ReliableSequenced }
 
     public sealed class SentMessage
     {
@@ -120,8 +120,6 @@ namespace Unity.Netcode
             state = new State { Bytes = new byte[size], Max = Math.Max(size, maxSize) };
         }
 
-        public int Length => state.Length;
-
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             if (state.Disposed) throw new ObjectDisposedException(nameof(FastBufferWriter));
@@ -148,8 +146,6 @@ namespace Unity.Netcode
         {
             state = new State { Bytes = buffer.AsSpan(offset, length < 0 ? buffer.Length - offset : length).ToArray() };
         }
-
-        public int Length => state.Bytes.Length;
 
         public bool TryBeginRead(int bytes) => state.Position + bytes <= state.Bytes.Length;
 

@@ -54,8 +54,6 @@ namespace UnityEngine
 
     public class AssetBundleRecompressOperation : AsyncOperation
     {
-        public string inputPath { get; internal set; }
-        public string outputPath { get; internal set; }
         public AssetBundleLoadResult result { get; internal set; }
         public string humanReadableResult { get; internal set; }
         public bool success => result == AssetBundleLoadResult.Success;
@@ -72,7 +70,7 @@ namespace UnityEngine
         {
             byte[] data = null;
             try { data = File.ReadAllBytes(path); }
-            catch (Exception) { Debug.LogError("Unable to open archive file: " + path); }
+            catch (Exception) { Debug.LogError("Cannot read the bundle file " + path); }
             return Request(data, Path.GetFileName(path));
         }
 
@@ -86,7 +84,7 @@ namespace UnityEngine
         public static AssetBundleRecompressOperation RecompressAssetBundleAsync(string inputPath, string outputPath,
             BuildCompression method, uint expectedCRC = 0)
         {
-            var operation = new AssetBundleRecompressOperation { inputPath = inputPath, outputPath = outputPath };
+            var operation = new AssetBundleRecompressOperation();
             byte[] data;
             try { data = File.ReadAllBytes(inputPath); }
             catch (Exception e) { operation.Done(AssetBundleLoadResult.FailedRead, "Failed to read " + inputPath + ": " + e.Message); return operation; }
@@ -100,13 +98,6 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object =>
             (T)assets.FirstOrDefault(a => a is T && string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
 
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) foreach (var asset in assets) if (asset) DestroyImmediate(asset);
-            assets.Clear();
-            DestroyImmediate(this);
-        }
-
         static bool IsBundle(byte[] data)
         {
             var head = Encoding.UTF8.GetBytes(Magic);
@@ -118,14 +109,14 @@ namespace UnityEngine
             var request = new AssetBundleCreateRequest();
             if (data != null)
             {
-                if (!IsBundle(data)) Debug.LogError("Failed to read data for the AssetBundle '" + name + "'.");
+                if (!IsBundle(data)) Debug.LogError(name + " is not a text bundle.");
                 else
                 {
                     var bundle = new AssetBundle { name = name };
                     try { new Loader(bundle.assets).Read(Encoding.UTF8.GetString(data)); request.assetBundle = bundle; }
                     catch (Exception e)
                     {
-                        Debug.LogError("Failed to read data for the AssetBundle '" + name + "': " + e.Message);
+                        Debug.LogError(name + " is a broken text bundle: " + e.Message);
                         foreach (var asset in bundle.assets) if (asset) DestroyImmediate(asset);
                         DestroyImmediate(bundle);
                     }

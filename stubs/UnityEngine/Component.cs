@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): Component, Behaviour and MonoBehaviour.
 // Plain behaviour so the plug-in's code runs here; the messages (Awake, Update, ...) are sent by Engine.cs.
-using System;
 using System.Collections;
 
 namespace UnityEngine
@@ -10,13 +9,9 @@ namespace UnityEngine
         internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponent<T>() => go.GetComponent<T>();
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -35,8 +30,5 @@ namespace UnityEngine
         internal bool awoken, started, running;
         internal int seq, order;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Engine.StopRoutines(this, c => c == routine);
-        public void StopCoroutine(IEnumerator routine) => Engine.StopRoutines(this, c => c.root == routine);
-        public void StopAllCoroutines() => Engine.StopRoutines(this, c => true);
     }
 }

@@ -127,7 +127,7 @@ namespace UnityEngine
         internal static void DestroyNow(Object o)
         {
             if (!o) return;
-            if (o is Transform) { Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead."); return; }
+            if (o is Transform) { Debug.LogError("A Transform goes only with its GameObject; " + o.name + " is kept."); return; }
             var all = new List<Component>();
             if (o is GameObject g) Subtree(g, all);
             else if (o is Component c) all.Add(c);
@@ -157,7 +157,7 @@ namespace UnityEngine
             if (routine == null) throw new ArgumentNullException(nameof(routine));
             if (b.go == null || b.go.isAsset || !b.go.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + b.name + "' is inactive!");
+                Debug.LogError(b.name + " is inactive, so its coroutine does not start.");
                 return null;
             }
             var c = new Coroutine { owner = b, root = routine };
@@ -267,29 +267,13 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        Action<AsyncOperation> handlers;
         internal int doneFrame;
         public bool isDone { get; private set; }
-        public float progress { get; protected internal set; }
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) Call(value); else handlers += value; }
-            remove => handlers -= value;
-        }
-        void Call(Action<AsyncOperation> h)
-        {
-            try { h?.Invoke(this); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
         protected internal void Finish()
         {
             if (isDone) return;
             isDone = true;
-            progress = 1;
             doneFrame = Time.frameCount;
-            var h = handlers;
-            handlers = null;
-            Call(h);
         }
     }
 }

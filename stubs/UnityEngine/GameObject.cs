@@ -12,7 +12,6 @@ namespace UnityEngine
         internal bool isAsset, activeValue = true;
         internal SceneManagement.Scene sceneValue;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -20,14 +19,10 @@ namespace UnityEngine
             components.Add(transform);
             Engine.objects.Add(this);
         }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public SceneManagement.Scene scene => transform.root.go.sceneValue;
-        public bool activeSelf => activeValue;
         public bool activeInHierarchy => activeValue && (transform.parentT == null || transform.parentT.go.activeInHierarchy);
         public void SetActive(bool value)
         {
@@ -41,7 +36,7 @@ namespace UnityEngine
         {
             if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && components.Any(c => componentType.IsInstanceOfType(c)))
             {
-                Debug.LogWarning("Can't add component '" + componentType.Name + "' to " + name + " because such a component is already added to the game object!");
+                Debug.LogWarning(name + " already has a " + componentType.Name + ", and takes only one.");
                 return null;
             }
             var component = (Component)Activator.CreateInstance(componentType, true);
@@ -69,12 +64,6 @@ namespace UnityEngine
         {
             foreach (var c in components) if (c is T x) list.Add(x);
             foreach (var child in transform.children) if (all || child.go.activeValue) child.go.Collect(all, list);
-        }
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (var t = transform; t != null; t = t.parentT)
-                if (includeInactive || t.go.activeInHierarchy) foreach (var c in t.go.components) if (c is T x) return x;
-            return default;
         }
     }
 }

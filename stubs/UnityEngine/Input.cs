@@ -19,7 +19,7 @@ namespace UnityEngine.InputSystem
         IMESelected
     }
 
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public sealed class InputAction : IDisposable
     {

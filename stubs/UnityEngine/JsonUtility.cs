@@ -39,11 +39,11 @@ namespace UnityEngine
         public static object FromJson(string json, Type type)
         {
             if (string.IsNullOrEmpty(json)) return null;
-            if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
+            if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException(type.Name + " is an engine object; read JSON into one that exists instead.");
             var reader = new Reader(json);
             var node = reader.Value();
             reader.End();
-            if (!(node is Dictionary<string, object> map)) throw new ArgumentException("JSON must represent an object type.");
+            if (!(node is Dictionary<string, object> map)) throw new ArgumentException("The JSON text is not an object.");
             var target = New(type);
             Fill(target, type, map);
             return target;
@@ -214,10 +214,10 @@ namespace UnityEngine
             readonly string s;
             int i;
             public Reader(string s) { this.s = s; }
-            Exception Error(string what) => new ArgumentException("JSON parse error: " + what + " at " + i + ".");
+            Exception Error(string what) => new ArgumentException("Bad JSON at character " + i + ": " + what + ".");
             void Space() { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
-            public void End() { Space(); if (i < s.Length) throw Error("The document root must not follow by other values"); }
-            char Peek() { Space(); if (i >= s.Length) throw Error("The document is empty or ends early"); return s[i]; }
+            public void End() { Space(); if (i < s.Length) throw Error("text after the end"); }
+            char Peek() { Space(); if (i >= s.Length) throw Error("the text ends too soon"); return s[i]; }
             void Expect(char c) { if (Peek() != c) throw Error("'" + c + "' expected"); i++; }
             bool Word(string w) { if (string.CompareOrdinal(s, i, w, 0, w.Length) != 0) return false; i += w.Length; return true; }
 
@@ -231,7 +231,7 @@ namespace UnityEngine
                     if (Peek() == '}') { i++; return map; }
                     while (true)
                     {
-                        if (Peek() != '"') throw Error("Missing a name for object member");
+                        if (Peek() != '"') throw Error("a member without a quoted name");
                         var key = String();
                         Expect(':');
                         map[key] = Value();
@@ -261,7 +261,7 @@ namespace UnityEngine
                 if (Word("NaN") || Word("Infinity") || Word("-Infinity")) { var t = s.Substring(start, i - start); return new Num { Text = t, Double = t == "NaN" ? double.NaN : t[0] == '-' ? double.NegativeInfinity : double.PositiveInfinity }; }
                 while (i < s.Length && "+-0123456789.eE".IndexOf(s[i]) >= 0) i++;
                 var text = s.Substring(start, i - start);
-                if (!double.TryParse(text, NumberStyles.Float, C, out var d)) throw Error("Invalid value");
+                if (!double.TryParse(text, NumberStyles.Float, C, out var d)) throw Error("not a value");
                 return new Num { Text = text, Double = d };
             }
 
@@ -271,11 +271,11 @@ namespace UnityEngine
                 var sb = new StringBuilder();
                 while (true)
                 {
-                    if (i >= s.Length) throw Error("Missing a closing quotation mark in string");
+                    if (i >= s.Length) throw Error("a string without its closing quote");
                     var ch = s[i++];
                     if (ch == '"') return sb.ToString();
                     if (ch != '\\') { sb.Append(ch); continue; }
-                    if (i >= s.Length) throw Error("Invalid escape character in string");
+                    if (i >= s.Length) throw Error("an unknown escape in a string");
                     var e = s[i++];
                     switch (e)
                     {
@@ -285,10 +285,10 @@ namespace UnityEngine
                         case 'b': sb.Append('\b'); break;
                         case 'f': sb.Append('\f'); break;
                         case 'u':
-                            if (i + 4 > s.Length || !int.TryParse(s.Substring(i, 4), NumberStyles.HexNumber, C, out var code)) throw Error("Incorrect hex digit after \\u escape in string");
+                            if (i + 4 > s.Length || !int.TryParse(s.Substring(i, 4), NumberStyles.HexNumber, C, out var code)) throw Error("\\u needs four hex digits");
                             sb.Append((char)code); i += 4; break;
                         case '"': case '\\': case '/': sb.Append(e); break;
-                        default: throw Error("Invalid escape character in string");
+                        default: throw Error("an unknown escape in a string");
                     }
                 }
             }

@@ -53,20 +53,11 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, false, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, false, position, rotation);
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original);
 
-        static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
+        static Object Clone(Object original)
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (!original) throw new ArgumentException("Nothing to copy: the original is null or destroyed.");
             var source = original as GameObject ?? (original as Component)?.go;
             if (source == null)
             {
@@ -84,15 +75,13 @@ namespace UnityEngine
                     if (from is Behaviour b) ((Behaviour)to).enabledValue = b.enabledValue;
                     foreach (var f in Fields(from.GetType(), true)) f.SetValue(to, Copy(f.GetValue(from), map, 0));
                 }
-            if (parent) root.transform.SetParentCore(parent, worldStays);
-            if (position.HasValue) root.transform.SetPositionAndRotation(position.Value, rotation.Value);
             Engine.RefreshTree(root);
             return original is Component oc ? map[oc] : root;
         }
 
         static GameObject CloneTree(GameObject s, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(s.name) { layer = s.layer, tag = s.tag, activeValue = s.activeValue };
+            var g = new GameObject(s.name) { layer = s.layer, activeValue = s.activeValue };
             map[s] = g;
             map[s.transform] = g.transform;
             g.transform.SetLocalPositionAndRotation(s.transform.localPosition, s.transform.localRotation);

@@ -2,32 +2,31 @@
 // Plain behaviour so the plug-in's code runs here: PhysicsScene.Simulate integrates forces, velocity
 // and drag of its scene's bodies, then turns each body held by a joint with locked linear motion
 // about its joint point, so it swings like a pendulum. No collisions, no angular limits.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
     public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
-    public enum JointProjectionMode { None = 0, PositionAndRotation = 1 }
+    public enum JointProjectionMode { PositionAndRotation = 1 }
 
     public struct SoftJointLimit
     {
-        public float limit, bounciness, contactDistance;
+        public float limit;
     }
 
     public static class Physics
     {
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
+        public static Vector3 gravity { get; } = new Vector3(0, -9.81f, 0);
     }
 
     public class Rigidbody : Component
     {
-        float m_Mass = 1;
+        float massValue = 1;
         internal Vector3 pendingAcceleration, pendingVelocityChange;
-        public float mass { get => m_Mass; set => m_Mass = Mathf.Max(value, 1e-7f); }
+        public float mass { get => massValue; set => massValue = Mathf.Max(value, 1e-7f); }
         public float drag { get; set; }
         public float angularDrag { get; set; } = .05f;
         public bool isKinematic { get; set; }
@@ -48,8 +47,7 @@ namespace UnityEngine
             {
                 case ForceMode.Force: pendingAcceleration += force / mass; break;
                 case ForceMode.Acceleration: pendingAcceleration += force; break;
-                case ForceMode.Impulse: pendingVelocityChange += force / mass; break;
-                default: pendingVelocityChange += force; break;
+                default: pendingVelocityChange += force / mass; break;
             }
         }
     }
@@ -99,22 +97,17 @@ namespace UnityEngine
         }
     }
 
-    public struct PhysicsScene : IEquatable<PhysicsScene>
+    public struct PhysicsScene
     {
         internal int handle;
         internal PhysicsScene(int handle) { this.handle = handle; }
         public bool IsValid() => SceneManager.IsPhysicsHandle(handle);
-        public bool Equals(PhysicsScene other) => handle == other.handle;
-        public override bool Equals(object obj) => obj is PhysicsScene p && Equals(p);
-        public override int GetHashCode() => handle;
-        public static bool operator ==(PhysicsScene a, PhysicsScene b) => a.handle == b.handle;
-        public static bool operator !=(PhysicsScene a, PhysicsScene b) => a.handle != b.handle;
 
         public bool Simulate(float step)
         {
             if (!IsValid()) return false;
-            var self = this;
-            var all = Object.FindObjectsOfType<Rigidbody>().Where(b => b.gameObject.scene.GetPhysicsScene() == self).ToArray();
+            var own = handle;
+            var all = Object.FindObjectsOfType<Rigidbody>().Where(b => b.gameObject.scene.GetPhysicsScene().handle == own).ToArray();
             var bodies = all.Where(b => !b.isKinematic).ToArray();
             var start = new Dictionary<Rigidbody, (Vector3 p, Quaternion q)>();
             foreach (var b in bodies)

@@ -38,7 +38,7 @@ namespace UnityEngine.Rendering
 
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; } = new HDRenderPipelineAsset { name = "HDRenderPipelineAsset" };
+        public static RenderPipelineAsset defaultRenderPipeline { get; } = new HDRenderPipelineAsset { name = "HDRenderPipelineAsset" };
         public static RenderPipelineAsset currentRenderPipeline => defaultRenderPipeline;
     }
 

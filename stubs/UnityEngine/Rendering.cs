@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Bone4 = 4 }
 
     public sealed class Mesh : Object
     {
@@ -67,10 +67,10 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
-            if (submesh < 0 || submesh >= submeshes.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
+            if (submesh < 0 || submesh >= submeshes.Count) { Debug.LogError(name + " has no submesh " + submesh + "; triangles not set."); return; }
             triangles = Copy(triangles);
-            if (triangles.Length % 3 != 0) { Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3."); return; }
-            if (triangles.Any(i => i < 0 || i >= vertexData.Length)) { Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices."); return; }
+            if (triangles.Length % 3 != 0) { Debug.LogError(name + ": " + triangles.Length + " indices do not make whole triangles; triangles not set."); return; }
+            if (triangles.Any(i => i < 0 || i >= vertexData.Length)) { Debug.LogError(name + ": a triangle index is past the vertices; triangles not set."); return; }
             submeshes[submesh] = triangles;
             if (calculateBounds) RecalculateBounds();
         }
@@ -92,10 +92,10 @@ namespace UnityEngine
         public string GetBlendShapeName(int shapeIndex) => shapes[shapeIndex].name;
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
-            if ((deltaVertices?.Length ?? 0) != vertexData.Length) throw new ArgumentException("Mesh.AddBlendShapeFrame: deltaVertices size must match the vertex count");
+            if ((deltaVertices?.Length ?? 0) != vertexData.Length) throw new ArgumentException("A blend shape frame needs one offset per vertex.");
             var shape = shapes.Find(s => s.name == shapeName);
             if (shape == null) shapes.Add(shape = new BlendShape { name = shapeName });
-            else if (frameWeight <= shape.weights[shape.weights.Count - 1]) throw new ArgumentException("Mesh.AddBlendShapeFrame: frame weights must increase");
+            else if (frameWeight <= shape.weights[shape.weights.Count - 1]) throw new ArgumentException("Each blend shape frame needs a higher weight than the one before.");
             shape.weights.Add(frameWeight);
             shape.vertices.Add(Copy(deltaVertices));
             shape.normals.Add(Copy(deltaNormals));
@@ -187,7 +187,7 @@ namespace UnityEngine
         {
             if (!sharedMesh || index < 0 || index >= sharedMesh.blendShapeCount)
             {
-                Debug.LogError("SkinnedMeshRenderer.SetBlendShapeWeight: blend shape index " + index + " is out of range");
+                Debug.LogError(name + " has no blend shape " + index + ".");
                 return;
             }
             if (index >= weights.Length) Array.Resize(ref weights, sharedMesh.blendShapeCount);
@@ -309,7 +309,6 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
 
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => values.TryGetValue(nameID, out var v) && v is Vector4 f ? f : default;
@@ -318,8 +317,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
     public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 }

@@ -7,11 +7,11 @@ using System;
 namespace UnityEngine
 {
     [Flags]
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+    public enum CameraType { Game = 1 }
 
     public class Camera : Behaviour
     {
-        public CameraType cameraType { get; set; } = CameraType.Game;
+        public CameraType cameraType { get; } = CameraType.Game;
     }
 
     public class Light : Behaviour { }
@@ -20,14 +20,7 @@ namespace UnityEngine
     {
         Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
         LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw,
-        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
-        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
-        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
-        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
-        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
-        RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
-        UpperChest, LastBone
+        LeftToes, RightToes, LeftEye, RightEye, UpperChest, LastBone
     }
 
     [Serializable]
@@ -45,8 +38,8 @@ namespace UnityEngine
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
-            if (humanBoneId < 0 || humanBoneId >= HumanBodyBones.LastBone) throw new IndexOutOfRangeException("humanBoneId must be between 0 and " + HumanBodyBones.LastBone);
-            if (!isHuman) { Debug.LogError("Animator.GetBoneTransform cannot be called on a non-humanoid Animator."); return null; }
+            if (humanBoneId < 0 || humanBoneId >= HumanBodyBones.LastBone) throw new IndexOutOfRangeException(humanBoneId + " is not a bone.");
+            if (!isHuman) { Debug.LogError(name + " has no humanoid bones."); return null; }
             foreach (var b in humanBones)
                 if (b != null && b.bone == humanBoneId) return b.transform ? b.transform : null;
             return null;

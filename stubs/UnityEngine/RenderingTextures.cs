@@ -7,8 +7,8 @@ using StbImageSharp;
 namespace UnityEngine
 {
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public class Texture : Object
     {
@@ -27,7 +27,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D: width and height must be positive");
+            if (width <= 0 || height <= 0) throw new ArgumentException("A texture needs a width and height above zero.");
             this.width = width;
             this.height = height;
             format = textureFormat;
@@ -41,13 +41,13 @@ namespace UnityEngine
 
         Color32[] Readable()
         {
-            if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
+            if (!isReadable) throw new UnityException(name + " was made non-readable; its pixels are gone.");
             return pixels;
         }
         void Check(int length, string call)
         {
             Readable();
-            if (length != width * height) throw new UnityException(call + " called with invalid number of pixels in the array");
+            if (length != width * height) throw new UnityException(call + " takes " + width * height + " pixels, not " + length + ".");
         }
 
         public Color32[] GetPixels32() => (Color32[])Readable().Clone();
@@ -129,7 +129,6 @@ namespace UnityEngine
 
     public class UnityException : SystemException
     {
-        public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
 }

@@ -8,7 +8,7 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     [Flags]
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
+    public enum LocalPhysicsMode { Physics3D = 2 }
 
     public struct CreateSceneParameters
     {
@@ -16,19 +16,12 @@ namespace UnityEngine.SceneManagement
         public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
     }
 
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
-        internal int m_Handle;
-        internal Scene(int handle) { m_Handle = handle; }
-        public int handle => m_Handle;
-        public string name => SceneManager.Find(handle)?.Name;
+        internal Scene(int handle) { this.handle = handle; }
+        public int handle { get; }
         public bool isLoaded => SceneManager.Find(handle) != null;
         public bool IsValid() => SceneManager.Find(handle) != null;
-        public bool Equals(Scene other) => handle == other.handle;
-        public override bool Equals(object obj) => obj is Scene s && Equals(s);
-        public override int GetHashCode() => handle;
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
     }
 
     public static class SceneManager
@@ -67,7 +60,7 @@ namespace UnityEngine.SceneManagement
         {
             if (scene.handle == 0 || !scenes.TryGetValue(scene.handle, out var entry)) throw new ArgumentException("Scene to unload is invalid.");
             scenes.Remove(scene.handle);
-            foreach (var go in entry.Roots) if (go && go.sceneValue == scene) Object.Destroy(go);
+            foreach (var go in entry.Roots) if (go && go.sceneValue.handle == scene.handle) Object.Destroy(go);
             var op = new AsyncOperation();
             op.Finish();
             return op;
