@@ -65,10 +65,10 @@ namespace UnityEngine
             if (b.destroyed || b.go == null || b.go.isAsset) return;
             bool active = b.go.activeInHierarchy;
             if (active && !b.awoken) { b.awoken = true; Send(b, Of(b).Awake); }
-            bool want = !b.destroyed && b.enabledValue && b.go.activeInHierarchy;
+            bool want = b.enabledValue && active;
             if (want == b.running) return;
             b.running = want;
-            if (!want && !b.go.activeInHierarchy) StopRoutines(b, c => true);
+            if (!active) StopRoutines(b);
             Send(b, want ? Of(b).OnEnable : Of(b).OnDisable);
         }
 
@@ -160,16 +160,16 @@ namespace UnityEngine
                 Debug.LogError(b.name + " is inactive, so its coroutine does not start.");
                 return null;
             }
-            var c = new Coroutine { owner = b, root = routine };
+            var c = new Coroutine { owner = b };
             c.stack.Push(routine);
             routines.Add(c);
             Step(c);
             return c;
         }
 
-        internal static void StopRoutines(MonoBehaviour b, Func<Coroutine, bool> which)
+        static void StopRoutines(MonoBehaviour b)
         {
-            foreach (var c in routines) if (ReferenceEquals(c.owner, b) && which(c)) c.done = true;
+            foreach (var c in routines) if (ReferenceEquals(c.owner, b)) c.done = true;
         }
 
         // Runs a coroutine to its next wait; a yielded IEnumerator runs to its end first.
@@ -257,7 +257,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         internal int frame;

@@ -26,11 +26,11 @@ namespace UnityEngine
             [typeof(Color)] = new[] { "r", "g", "b", "a" }, [typeof(Color32)] = new[] { "r", "g", "b", "a" },
         };
 
-        public static string ToJson(object obj, bool prettyPrint = false)
+        public static string ToJson(object obj)
         {
             if (obj == null) return "";
             var sb = new StringBuilder();
-            WriteFields(sb, obj, obj.GetType(), 0, prettyPrint);
+            WriteFields(sb, obj, obj.GetType(), 0);
             return sb.ToString();
         }
 
@@ -73,9 +73,7 @@ namespace UnityEngine
             return ctor != null ? ctor.Invoke(null) : System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t);
         }
 
-        static void Line(StringBuilder sb, int depth, bool pretty) { if (pretty) sb.Append('\n').Append(' ', depth * 4); }
-
-        static void WriteFields(StringBuilder sb, object obj, Type type, int depth, bool pretty)
+        static void WriteFields(StringBuilder sb, object obj, Type type, int depth)
         {
             sb.Append('{');
             var first = true;
@@ -84,16 +82,14 @@ namespace UnityEngine
             {
                 if (!first) sb.Append(',');
                 first = false;
-                Line(sb, depth + 1, pretty);
                 WriteString(sb, f.Name);
-                sb.Append(pretty ? ": " : ":");
-                WriteValue(sb, f.GetValue(obj), f.FieldType, depth + 1, pretty);
+                sb.Append(':');
+                WriteValue(sb, f.GetValue(obj), f.FieldType, depth + 1);
             }
-            if (!first) Line(sb, depth, pretty);
             sb.Append('}');
         }
 
-        static void WriteValue(StringBuilder sb, object value, Type t, int depth, bool pretty)
+        static void WriteValue(StringBuilder sb, object value, Type t, int depth)
         {
             if (t == typeof(string)) WriteString(sb, (string)value ?? "");
             else if (t == typeof(bool)) sb.Append((bool)value ? "true" : "false");
@@ -107,7 +103,7 @@ namespace UnityEngine
                 var o = value as Object;
                 var id = o ? o.GetInstanceID() : 0;
                 if (id != 0) written[id] = new WeakReference<Object>(o);
-                sb.Append(pretty ? "{\"instanceID\": " : "{\"instanceID\":").Append(id).Append('}');
+                sb.Append("{\"instanceID\":").Append(id).Append('}');
             }
             else if (t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
             {
@@ -117,14 +113,12 @@ namespace UnityEngine
                 for (var i = 0; i < items.Length; i++)
                 {
                     if (i > 0) sb.Append(',');
-                    Line(sb, depth + 1, pretty);
-                    WriteValue(sb, items[i], element, depth + 1, pretty);
+                    WriteValue(sb, items[i], element, depth + 1);
                 }
-                if (items.Length > 0) Line(sb, depth, pretty);
                 sb.Append(']');
             }
             else if (depth > MaxDepth) sb.Append("{}");
-            else WriteFields(sb, value ?? New(t), t, depth, pretty);
+            else WriteFields(sb, value ?? New(t), t, depth);
         }
 
         static string Number(double d) => double.IsNaN(d) ? "NaN" : double.IsPositiveInfinity(d) ? "Infinity" : double.IsNegativeInfinity(d) ? "-Infinity" : d.ToString("R", C);

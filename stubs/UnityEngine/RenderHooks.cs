@@ -21,8 +21,8 @@ namespace UnityEngine.Rendering
         // One frame's rendering: the enabled game cameras of active objects, with the pipeline's events around them.
         internal static void RenderFrame()
         {
-            var cameras = Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled && c.cameraType == CameraType.Game).ToList();
-            if (cameras.Count == 0 || GraphicsSettings.currentRenderPipeline == null) return;
+            var cameras = Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToList();
+            if (cameras.Count == 0) return;
             var context = new ScriptableRenderContext();
             try
             {
@@ -110,7 +110,7 @@ namespace UnityEngine.Rendering.HighDefinition
         public static HDCamera GetOrCreate(Camera camera, int xrMultipassId = 0) => cameras.GetValue(camera, c => new HDCamera(c));
 
         // The effective settings: the default for each field, or the camera's custom value where its
-        // mask overrides it, then limited to what the pipeline supports.
+        // mask overrides it (the pipeline here supports every field).
         public FrameSettings frameSettings
         {
             get
@@ -121,8 +121,6 @@ namespace UnityEngine.Rendering.HighDefinition
                     foreach (FrameSettingsField f in Enum.GetValues(typeof(FrameSettingsField)))
                         if (data.renderingPathCustomFrameSettingsOverrideMask.mask[(uint)f])
                             settings.SetEnabled(f, data.renderingPathCustomFrameSettings.IsEnabled(f));
-                if (GraphicsSettings.currentRenderPipeline is HDRenderPipelineAsset hd && !hd.currentPlatformRenderPipelineSettings.supportTransparentDepthPrepass)
-                    settings.SetEnabled(FrameSettingsField.TransparentPrepass, false);
                 return settings;
             }
         }

@@ -27,7 +27,7 @@ namespace UnityEngine
         {
             if (a == null || a.Length == 0) return new T[0];
             if (a.Length == vertexData.Length) return Copy(a);
-            Debug.LogError("Mesh." + what + " is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
+            Debug.LogError(name + ": " + what + " needs one entry per vertex; not set.");
             return null;
         }
 
@@ -80,11 +80,7 @@ namespace UnityEngine
         {
             if (vertexData.Length == 0) { bounds = default; return; }
             Vector3 min = vertexData[0], max = vertexData[0];
-            foreach (var v in vertexData)
-            {
-                min = new Vector3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
-                max = new Vector3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
-            }
+            foreach (var v in vertexData) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 

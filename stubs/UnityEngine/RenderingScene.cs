@@ -6,7 +6,6 @@ using System;
 
 namespace UnityEngine
 {
-    [Flags]
     public enum CameraType { Game = 1 }
 
     public class Camera : Behaviour
