@@ -281,7 +281,7 @@ namespace ZenreVex
                                 }
                             }
                         }
-                        else Warning = "Model cache conversion did not complete: " +
+                        else if (!recompress.success) Warning = "Model cache conversion did not complete: " +
                                        recompress.humanReadableResult;
                     }
                 }

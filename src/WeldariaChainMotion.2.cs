@@ -67,9 +67,9 @@ namespace ZenreVex
         public void ResetReferencePose() { initialized = false; Initialize(); }
         private void Initialize()
         {
-            // The early return needs a pelvis plus at least one joint and one dress joint. A rig
-            // without any of these is rebuilt on every call to Step.
-            if (initialized && (bool)pelvis && joints.Count > 0 && dressJoints.Count > 0) return;
+            // The early return needs a pelvis plus at least one joint. A rig without either is
+            // rebuilt on every call to Step.
+            if (initialized && (bool)pelvis && joints.Count > 0) return;
             // Everything is cleared before the rebuild, so a second call never adds duplicate
             // joints or hem frames.
             initialized = true; joints.Clear(); dressJoints.Clear(); wingJoints.Clear(); hemFrames.Clear(); pelvis = null; lastFrame = -1; filteredVelocity = Vector3.zero;
@@ -80,6 +80,9 @@ namespace ZenreVex
             // The 11-character prefix "_cloth_tip_" is removed, so each marker is stored under the
             // name of the bone it belongs to.
             foreach (Transform b in bones) { if (b.name.StartsWith("_cloth_tip_")) touchTips[b.name.Substring(11)] = b; if (b.name == "root.x") pelvis = b; }
+            // Falls back to this object's transform when no "root.x" bone exists, so the wing and
+            // dress code always has a body frame.
+            if (!pelvis) pelvis = transform;
             foreach (Transform bone in bones)
             {
                 bool hair = bone.name.StartsWith("Ctr_") && bone.name.Contains("Hair");
@@ -199,9 +202,6 @@ namespace ZenreVex
                 joint.TipPosition = bone.TransformPoint(joint.LocalTip); joint.PreviousPivot = bone.position;
                 joints.Add(joint); dressJoints.Add(joint); SwimsuitSkirtControlCount++;
             }
-            // Falls back to this object's transform when no "root.x" bone exists, so the dress
-            // code always has a body frame.
-            if (!pelvis) pelvis = transform;
             Transform upper = System.Array.Find(bones, t => t.name == "spine_04.x"); upperSpine = upper;
             Vector3 localUp = upper ? upper.position - pelvis.position : Vector3.up;
             if (localUp.sqrMagnitude < 1e-10f) localUp = Vector3.up;

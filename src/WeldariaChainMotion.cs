@@ -83,6 +83,7 @@ namespace ZenreVex
                     tips[t.name.Substring(11)] = t;
                 if (t.name == "root.x") pelvis = t;
             }
+            if (!pelvis) pelvis = transform;
             foreach (Transform t in all)
             {
                 bool hair = t.name.StartsWith("Ctr_") &&
@@ -148,7 +149,6 @@ namespace ZenreVex
                     joints.Add(joint);
                 }
             }
-            if (!pelvis) pelvis = transform;
             previousPelvis = pelvis.position;
             previousPelvisRotation = pelvis.rotation;
             // Wing joints are ordered parent-first by hierarchy depth.

@@ -620,11 +620,8 @@ namespace ZenreVex
                     return 0f;
                 return Mathf.Max(0f, RayExit(sample, direction, volume, radius));
             }
-            // Outside the lateral radius, the ray runs past the axis point; along minus the
-            // tangent half-chord gives the distance to where it leaves the swept radius.
-            float tangentSquared = lateralDistanceSquared - radiusSquared;
-            return along > 0f && along * along > tangentSquared
-                ? along - Mathf.Sqrt(Mathf.Max(0f, tangentSquared)) : 0f;
+            // Outside the lateral radius, the ray runs past the capsule and misses it.
+            return 0f;
         }
 
         public Vector3 ProjectPoint(Vector3 original, Vector3 preferred, bool posterior)

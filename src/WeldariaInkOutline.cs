@@ -107,8 +107,8 @@ public sealed class WeldariaInkOutline : MonoBehaviour
 
     private void Build(Pair p)
     {
-        if (!p.Source.sharedMesh) return;
         Release(p);
+        if (!p.Source.sharedMesh) return;
         p.Input = p.Source.sharedMesh;
         Material[] materials = p.Source.sharedMaterials;
         Vector3[] vertices = p.Input.vertices, normals = p.Input.normals;

@@ -84,7 +84,7 @@ public sealed class WeldariaOriginalWingPhysics : MonoBehaviour
             rb.maxAngularVelocity = 30;
             bodies[i] = new Body { Data = d, Bone = bone, Rb = rb, RestPosition = bone.localPosition, Rest = bone.localRotation, Applied = bone.localRotation, Wing = d.bone.Contains("WingA_") };
         }
-        links = a.joints.Select(d =>
+        links = a.joints.Where(d => d.b >= 0).Select(d =>
         {
             var left = bodies[d.a];
             var right = bodies[d.b];

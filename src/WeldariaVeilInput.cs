@@ -14,8 +14,9 @@ namespace ZenreVex {
 			action?.Dispose();
 			action = null;
 			if (key == Key.None) return;
-			// The control path is built from the lowercased enum name.
-			action = new("Weldaria veil", InputActionType.Button, "<Keyboard>/" + key.ToString().ToLowerInvariant());
+			// The control path is built from the lowercased enum name; a top-row digit key's control
+			// is named by its digit alone.
+			action = new("Weldaria veil", InputActionType.Button, "<Keyboard>/" + key.ToString().Replace("Digit", "").ToLowerInvariant());
 			action.performed += OnPerformed;
 			action.Enable();
 		}

@@ -99,6 +99,37 @@ namespace ZenreVex.Tests
             Assert.Equal(0f, Swing(hair, hairRest), 3);
             Assert.Equal(0f, Swing(sleeves, sleeveRest), 3);
             Assert.Equal(0f, Swing(skirt, skirtRest), 3);
+
+            // A rig with hair and no skirt keeps its springs from frame to frame, so its hair swings too.
+            var rig = new GameObject("Rig");
+            var parent = rig.transform;
+            foreach (var name in new[] { "root.x", "Ctr_Hair_01", "Ctr_Hair_02" })
+            {
+                var bone = new GameObject(name).transform;
+                bone.SetParent(parent, false);
+                (bone.localPosition, parent) = (Vector3.up * 0.1f, bone);
+            }
+            rig.AddComponent<WeldariaChainMotion>();
+            var loose = Bones(rig, "Ctr_Hair_01", "Ctr_Hair_02");
+            var looseRest = Turns(loose);
+            hairSwing = 0f;
+            for (int i = 0; i < 30; i++)
+            {
+                rig.transform.rotation *= Quaternion.Euler(0f, 5f, 0f);
+                Host.Frames(1);
+                hairSwing = Math.Max(hairSwing, Swing(loose, looseRest));
+            }
+            Assert.InRange(hairSwing, 5f, 12.4f);
+
+            // A rig with wings and no bone named as the pelvis takes its own root as the body frame.
+            (player, model) = Worn("Weldaria Feathered Murmurs");
+            chain = model.GetComponent<WeldariaChainMotion>();
+            Bone(model, "root.x").name = "hips";
+            chain.ResetReferencePose();
+            wings = 0f;
+            Walk(player, 60, () => wings = Math.Max(wings, chain.MaxWingSwing));
+            Assert.Equal(96, chain.WingJointCount);
+            Assert.InRange(wings, 1f, 30f);
         }
 
         [Fact]
@@ -149,6 +180,9 @@ namespace ZenreVex.Tests
             Assert.InRange(tips.Max(t => contacts.PointPenetration(t.position)), 0f, 2e-4f);
             chain.enabled = false;
             Assert.InRange(tips.Max(t => contacts.PointPenetration(t.position)), 0.005f, 1f);
+            // A point beside the body, with the body ahead of it but out of its path, is not pushed.
+            var clear = contacts.ContactOrigin + (contacts.BodyRight * 0.3f - contacts.BodyForward * 0.5f) * contacts.ModelScale;
+            Assert.Equal(clear, contacts.ProjectPoint(clear, contacts.BodyForward));
         }
 
         static bool IsCloth(Transform t) => t.name.StartsWith("Skn_") && (t.name.Contains("Skirt") || t.name.Contains("SwimTie"));
@@ -222,6 +256,7 @@ namespace ZenreVex.Tests
                     if (!legacy) Assert.True(original.Finite && original.MaxLimitErrorDegrees < 0.01f);
                 });
                 Assert.InRange(swing, 1f, legacy ? 18f : 30f);
+                // The data's ninth joint has no second body, so it links nothing.
                 if (!legacy) Assert.Equal((9, 8), (original.BodyCount, original.JointCount));
 
                 // A wing bone that something else moved goes back to its rest position within the frame.

@@ -191,6 +191,11 @@ namespace ZenreVex.Tests
             Assert.Equal((true, source.sharedMesh.name + "_InkSilhouette"), (ink.enabled, ink.sharedMesh.name));
             Host.Frames(1);
             Assert.False(old); // the replaced silhouette is released
+            // A source whose mesh is taken away hides its ink and releases the silhouette.
+            old = ink.sharedMesh;
+            source.sharedMesh = null;
+            Host.Frames(1);
+            Assert.False(ink.enabled || old);
             outline.enabled = false;
             Assert.False(ink.enabled);
 

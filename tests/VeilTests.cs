@@ -124,12 +124,16 @@ namespace ZenreVex.Tests
             Press(Key.F8);
             Assert.Equal(1, Toggles());
             Assert.Equal("hidden", Veil(local));
+            Set("Digit7");
+            Press(Key.Digit7);
+            Assert.Equal(2, Toggles());
 
             Set("None");
             Press(Key.F7);
             Press(Key.F8);
+            Press(Key.Digit7);
             Press(Key.None);
-            Assert.Equal(1, Toggles());
+            Assert.Equal(2, Toggles());
             Assert.Contains("VeilToggleKey = None", File.ReadAllText(path));
         }
 

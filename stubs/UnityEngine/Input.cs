@@ -1,6 +1,7 @@
 // Stand-in for Unity's Input System (UnityEngine.InputSystem): keyboard keys and input actions bound to them.
 // Stand-in only: InputAction.Press(Key), which presses a key: each enabled action bound to
-// "<Keyboard>/<key name in lower case>" fires its performed event.
+// "<Keyboard>/<control>" fires its performed event. As in Unity, a key's control is named after the
+// key, except the top-row digits, whose controls are "1" to "0"; the names ignore case.
 using System;
 using System.Collections.Generic;
 
@@ -41,7 +42,8 @@ namespace UnityEngine.InputSystem
 
         public static void Press(Key key)
         {
-            string path = "<Keyboard>/" + key.ToString().ToLowerInvariant();
+            string control = key >= Key.Digit1 && key <= Key.Digit0 ? ((key - Key.Digit1 + 1) % 10).ToString() : key.ToString();
+            string path = "<Keyboard>/" + control;
             foreach (var action in live.ToArray())
                 if (action.enabled && string.Equals(action.binding, path, StringComparison.OrdinalIgnoreCase))
                 {
