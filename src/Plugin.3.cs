@@ -41,15 +41,15 @@ namespace ZenreVex
             initialized = true;
             springs.Clear(); lastFrame = -1; BreastSpringCount = 0; ButtSpringCount = 0;
             var layout = GetComponent<WeldariaMotionLayout>();
-            var butt = new HashSet<Transform>();
-            if (layout) foreach (var t in layout.ButtDeformBones) if (t) butt.Add(t);
+            var deformBones = new HashSet<Transform>();
+            if (layout) foreach (var t in layout.ButtDeformBones) if (t) deformBones.Add(t);
             foreach (var t in GetComponentsInChildren<Transform>())
             {
                 bool breast = t.name == "Breast.L" || t.name == "Breast.R";
                 // Butt springs come from the fixed bone names plus any deform bones the layout
                 // lists. The HashSet keeps a bone listed twice from getting two springs.
-                bool buttooter = t.name == "Butt.L" || t.name == "Butt.R" || butt.Contains(t);
-                if ((breast || buttooter) && t.parent)
+                bool butt = t.name == "Butt.L" || t.name == "Butt.R" || deformBones.Contains(t);
+                if ((breast || butt) && t.parent)
                 {
                     var s = new Spring { Bone = t, Rest = t.localPosition, Rotation = t.localRotation,
                         Position = t.position, Previous = t.position, Limit = breast ? .038f : .022f,
@@ -79,15 +79,14 @@ namespace ZenreVex
             // Capping dt at 0.05 s limits how far one hitch can push the spring.
             float dt = Mathf.Min(Time.deltaTime, .05f);
             float scale = Mathf.Abs(transform.lossyScale.y);
-            if (firstPass) MaxSpeed = 0;
-            if (firstPass) { MaxBreastOffset = 0; MaxBreastSpeed = 0; MaxBreastAngle = 0; MaxButtOffset = 0; MaxButtAngle = 0; }
+            if (firstPass) { MaxSpeed = 0; MaxBreastOffset = 0; MaxBreastSpeed = 0; MaxBreastAngle = 0; MaxButtOffset = 0; MaxButtAngle = 0; }
             foreach (var s in springs)
             {
                 if (!s.Bone || !s.Bone.parent) continue;
                 if (s.Breast) { StepBreast(s, firstPass, Mathf.Max(scale, .001f)); continue; }
                 if (!firstPass) { s.Bone.localPosition = s.AppliedPosition; s.Bone.localRotation = s.AppliedRotation; continue; }
                 var target = s.Bone.parent.TransformPoint(s.Rest);
-                if (firstPass && dt > 0)
+                if (dt > 0)
                 {
                     var delta = target - s.Previous;
                     // The spring snaps to rest and drops its velocity on the first frame, on
@@ -176,7 +175,7 @@ namespace ZenreVex
                 s.Position = target; s.Velocity = Vector3.zero; s.Previous = target; delta = Vector3.zero;
             }
             var targetVelocity = Vector3.ClampMagnitude(delta / fixedDt, 10f);
-            float outward = .026f * scale, breastDrop = .024f * scale;
+            float lateralLimit = .026f * scale, forwardLimit = .024f * scale;
             int steps = Mathf.Max(1, Mathf.CeilToInt(fixedDt / .005f));
             float h = fixedDt / steps;
             for (int q = 0; q < steps; q++)
@@ -197,13 +196,13 @@ namespace ZenreVex
                 // while the upper shell stays compact.
                 var offset = s.Position - sub;
                 float lateral = Vector3.Dot(offset, right);
-                float local = Vector3.Dot(offset, up);
+                float vertical = Vector3.Dot(offset, up);
                 float fore = Vector3.Dot(offset, forward);
-                float downwardLimit = (local < 0 ? .038f : .028f) * scale;
+                float verticalLimit = (vertical < 0 ? .038f : .028f) * scale;
                 // Normalized ellipsoid distance: 1 is on the boundary. The half-axes are 0.026
                 // sideways, 0.024 forward, and 0.028 up or 0.038 down, all times scale.
-                float normalized = Mathf.Sqrt(lateral * lateral / (outward * outward) +
-                    local * local / (downwardLimit * downwardLimit) + fore * fore / (breastDrop * breastDrop));
+                float normalized = Mathf.Sqrt(lateral * lateral / (lateralLimit * lateralLimit) +
+                    vertical * vertical / (verticalLimit * verticalLimit) + fore * fore / (forwardLimit * forwardLimit));
                 // A soft wall starts at 0.82 of the boundary. Its strength rises quadratically to
                 // full at 1.0, so hits ease in rather than stop hard.
                 if (normalized > .82f)
@@ -215,11 +214,11 @@ namespace ZenreVex
                 s.Position += s.Velocity * h;
                 offset = s.Position - sub;
                 lateral = Vector3.Dot(offset, right);
-                local = Vector3.Dot(offset, up);
+                vertical = Vector3.Dot(offset, up);
                 fore = Vector3.Dot(offset, forward);
-                downwardLimit = (local < 0 ? .038f : .028f) * scale;
-                normalized = Mathf.Sqrt(lateral * lateral / (outward * outward) +
-                    local * local / (downwardLimit * downwardLimit) + fore * fore / (breastDrop * breastDrop));
+                verticalLimit = (vertical < 0 ? .038f : .028f) * scale;
+                normalized = Mathf.Sqrt(lateral * lateral / (lateralLimit * lateralLimit) +
+                    vertical * vertical / (verticalLimit * verticalLimit) + fore * fore / (forwardLimit * forwardLimit));
                 // Past the boundary the offset is pulled back onto the ellipsoid. The normal is
                 // the ellipsoid gradient, so only the outward velocity along the surface normal is
                 // removed.
@@ -227,9 +226,9 @@ namespace ZenreVex
                 {
                     offset /= normalized;
                     s.Position = sub + offset;
-                    var normal = (right * (lateral / (outward * outward)) +
-                        up * (local / (downwardLimit * downwardLimit)) +
-                        forward * (fore / (breastDrop * breastDrop))).normalized;
+                    var normal = (right * (lateral / (lateralLimit * lateralLimit)) +
+                        up * (vertical / (verticalLimit * verticalLimit)) +
+                        forward * (fore / (forwardLimit * forwardLimit))).normalized;
                     float into = Vector3.Dot(s.Velocity - targetVelocity, normal);
                     if (into > 0) s.Velocity -= normal * into;
                 }

@@ -309,9 +309,6 @@ namespace ZenreVex
             if (integrate)
             {
                 MaxSpeed = 0f;
-            }
-            if (integrate)
-            {
                 MaxBreastOffset = 0f;
                 MaxBreastSpeed = 0f;
                 MaxBreastAngle = 0f;
@@ -347,7 +344,7 @@ namespace ZenreVex
                     continue;
                 }
                 var target = parent.TransformPoint(spring.Rest);
-                if (integrate && delta > 0f)
+                if (delta > 0f)
                 {
                     var translation = target - spring.Previous;
                     // The spring reseeds at the target instead of springing across a gap. This
@@ -470,7 +467,7 @@ namespace ZenreVex
             var inherited = Vector3.ClampMagnitude(translation / frameDelta, 10f);
             // At scale 1 the ellipsoid extents are 0.026 sideways and 0.024 outward. Vertically
             // they are 0.028 above the rest point and 0.038 below it.
-            float forwardLimit = 0.026f * scale;
+            float sidewaysLimit = 0.026f * scale;
             float outerLimit = 0.024f * scale;
             const float step = 1f / 200f;
             int substeps = Mathf.Max(1, Mathf.CeilToInt(frameDelta / step));
@@ -493,15 +490,15 @@ namespace ZenreVex
                 var offset = s.Position - subTarget;
                 // The offset is bounded by an ellipsoid with independent lateral, vertical and outward extents;
                 // the vertical extent is larger below the rest point.
-                float forwardDistance = Vector3.Dot(offset, supportRight);
+                float sidewaysDistance = Vector3.Dot(offset, supportRight);
                 float upwardDistance = Vector3.Dot(offset, supportUp);
                 float outwardDistance = Vector3.Dot(offset, supportForward);
-                float localForwardLimit = (upwardDistance < 0f ? 0.038f : 0.028f) * scale;
+                float verticalLimit = (upwardDistance < 0f ? 0.038f : 0.028f) * scale;
                 // The ratio measures the offset in ellipsoid units: 1 is the surface and 0.82 is
                 // where soft braking starts. At scale 1, an offset of 0.013 sideways only gives
                 // 0.013 / 0.026 = 0.5.
-                float ratio = Mathf.Sqrt(forwardDistance * forwardDistance / (forwardLimit * forwardLimit)
-                                         + upwardDistance * upwardDistance / (localForwardLimit * localForwardLimit)
+                float ratio = Mathf.Sqrt(sidewaysDistance * sidewaysDistance / (sidewaysLimit * sidewaysLimit)
+                                         + upwardDistance * upwardDistance / (verticalLimit * verticalLimit)
                                          + outwardDistance * outwardDistance / (outerLimit * outerLimit));
                 if (ratio > 0.82f)
                 {
@@ -513,12 +510,12 @@ namespace ZenreVex
                 s.Velocity += acceleration * innerDelta;
                 s.Position += s.Velocity * innerDelta;
                 offset = s.Position - subTarget;
-                forwardDistance = Vector3.Dot(offset, supportRight);
+                sidewaysDistance = Vector3.Dot(offset, supportRight);
                 upwardDistance = Vector3.Dot(offset, supportUp);
                 outwardDistance = Vector3.Dot(offset, supportForward);
-                localForwardLimit = (upwardDistance < 0f ? 0.038f : 0.028f) * scale;
-                ratio = Mathf.Sqrt(forwardDistance * forwardDistance / (forwardLimit * forwardLimit)
-                                   + upwardDistance * upwardDistance / (localForwardLimit * localForwardLimit)
+                verticalLimit = (upwardDistance < 0f ? 0.038f : 0.028f) * scale;
+                ratio = Mathf.Sqrt(sidewaysDistance * sidewaysDistance / (sidewaysLimit * sidewaysLimit)
+                                   + upwardDistance * upwardDistance / (verticalLimit * verticalLimit)
                                    + outwardDistance * outwardDistance / (outerLimit * outerLimit));
                 if (ratio > 1f)
                 {
@@ -530,8 +527,8 @@ namespace ZenreVex
                     // This is the ellipsoid's surface normal, its gradient. Using the distances
                     // from before the division only changes its length, and normalizing removes
                     // that.
-                    var outward = (supportRight * (forwardDistance / (forwardLimit * forwardLimit))
-                                   + supportUp * (upwardDistance / (localForwardLimit * localForwardLimit))
+                    var outward = (supportRight * (sidewaysDistance / (sidewaysLimit * sidewaysLimit))
+                                   + supportUp * (upwardDistance / (verticalLimit * verticalLimit))
                                    + supportForward * (outwardDistance / (outerLimit * outerLimit))).normalized;
                     // Only the outward part of the velocity relative to the parent's motion is
                     // removed, so sliding along the surface or moving back inward continues.
@@ -549,12 +546,12 @@ namespace ZenreVex
             var applied = s.Position - target;
             s.Bone.localPosition = parent.InverseTransformPoint(s.Position);
             // Pitch follows the upward and outward offset, yaw the sideways offset.
-            float forward = Mathf.Clamp(
+            float pitch = Mathf.Clamp(
                 -Vector3.Dot(applied, supportUp) / scale * 150f
                 - Vector3.Dot(applied, supportForward) / scale * 55f, -6.5f, 6.5f);
             float side = Mathf.Clamp(-Vector3.Dot(applied, supportRight) / scale * 95f, -4f, 4f);
             s.Bone.rotation = Quaternion.AngleAxis(side, supportForward)
-                            * Quaternion.AngleAxis(forward, supportRight) * (parentRotation * s.Rotation);
+                            * Quaternion.AngleAxis(pitch, supportRight) * (parentRotation * s.Rotation);
             s.AppliedPosition = s.Bone.localPosition;
             s.AppliedRotation = s.Bone.localRotation;
             // Speeds are measured relative to the motion the parent drives.
