@@ -48,7 +48,7 @@ namespace ZenreVex
         private WeldariaWingRestPose wingRestPose; private WeldariaOriginalWingPhysics originalWings; private WeldariaLegacyWingMotion legacyWings; private WeldariaLegacyWingLayout legacyLayout;
         private WeldariaClothContacts contacts; private WeldariaClothSurface surface; private Vector3 drapeUp;
         private Transform upperSpine; private Vector3 spineUp, rearNormal;
-        public int WingJointCount => (bool)legacyLayout ? legacyLayout.Bones.Length : wingJoints.Count;
+        public int WingJointCount => legacyLayout ? legacyLayout.Bones.Length : wingJoints.Count;
         public float MaxWingSwing { get; private set; }
         public float MaxRearPlaneViolation { get; private set; }
         public int DressJointCount => dressJoints.Count;
@@ -69,17 +69,17 @@ namespace ZenreVex
         {
             // The early return needs a pelvis plus at least one joint. A rig without either is
             // rebuilt on every call to Step.
-            if (initialized && (bool)pelvis && joints.Count > 0) return;
+            if (initialized && pelvis && joints.Count > 0) return;
             // Everything is cleared before the rebuild, so a second call never adds duplicate
             // joints or hem frames.
             initialized = true; joints.Clear(); dressJoints.Clear(); wingJoints.Clear(); hemFrames.Clear(); pelvis = null; lastFrame = -1; filteredVelocity = Vector3.zero;
             PinnedBowJointCount = 0; SwimsuitSkirtControlCount = 0; HemMountedTailCount = 0; legacyLayout = GetComponent<WeldariaLegacyWingLayout>();
             wingRestPose = GetComponent<WeldariaWingRestPose>(); wingRestPose?.RestorePositions();
             Transform[] bones = GetComponentsInChildren<Transform>();
-            var touchTips = new Dictionary<string, Transform>();
+            var tips = new Dictionary<string, Transform>();
             // The 11-character prefix "_cloth_tip_" is removed, so each marker is stored under the
             // name of the bone it belongs to.
-            foreach (Transform b in bones) { if (b.name.StartsWith("_cloth_tip_")) touchTips[b.name.Substring(11)] = b; if (b.name == "root.x") pelvis = b; }
+            foreach (Transform b in bones) { if (b.name.StartsWith("_cloth_tip_")) tips[b.name.Substring(11)] = b; if (b.name == "root.x") pelvis = b; }
             // Falls back to this object's transform when no "root.x" bone exists, so the wing and
             // dress code always has a body frame.
             if (!pelvis) pelvis = transform;
@@ -105,15 +105,15 @@ namespace ZenreVex
                         // rebuild the wings from the body frame alone.
                         joint.WingRest = Quaternion.Inverse(pelvis.rotation) * bone.rotation;
                         joint.WingAnchor = pelvis.InverseTransformPoint(bone.position);
-                        Vector3 pending = Vector3.zero;
+                        Vector3 axis = Vector3.zero;
                         foreach (Transform child in bone)
                         {
-                            if (child.name.StartsWith("Skn_") && child.name.Contains("WingA_")) { pending = child.position - bone.position; break; }
+                            if (child.name.StartsWith("Skn_") && child.name.Contains("WingA_")) { axis = child.position - bone.position; break; }
                         }
                         // A wing bone with no wing child falls back to its own up axis, which
                         // keeps the normalized direction defined.
-                        if (pending.sqrMagnitude < 1e-10f) pending = bone.up;
-                        joint.WingDirection = pelvis.InverseTransformDirection(pending.normalized);
+                        if (axis.sqrMagnitude < 1e-10f) axis = bone.up;
+                        joint.WingDirection = pelvis.InverseTransformDirection(axis.normalized);
                         joint.PreviousPivot = pelvis.TransformPoint(joint.WingAnchor); wingJoints.Add(joint);
                     }
                     if (sleeve)
@@ -127,7 +127,7 @@ namespace ZenreVex
                     {
                         // An explicit tip marker wins. Otherwise the first dress child's local
                         // position is used as the tip.
-                        if (touchTips.TryGetValue(bone.name, out Transform t)) joint.LocalTip = bone.InverseTransformPoint(t.position);
+                        if (tips.TryGetValue(bone.name, out Transform t)) joint.LocalTip = bone.InverseTransformPoint(t.position);
                         else foreach (Transform child in bone) if (IsDress(child)) { joint.LocalTip = child.localPosition; break; }
                         // For an end bone with no child, the tip is placed along local up with the
                         // bone's own length from its parent, and never shorter than 0.0005.
@@ -139,13 +139,13 @@ namespace ZenreVex
                         // Depth counts the unbroken chain of dress ancestors. A top skirt bone has
                         // 0, and each dress bone below it adds 1.
                         for (Transform p = bone.parent; p != null && IsDress(p); p = p.parent) joint.Depth++;
-                        bool simpleBow = bone.name.Contains("SwimSkirt"), loose = bone.name.Contains("Tie");
+                        bool swimSkirt = bone.name.Contains("SwimSkirt"), loose = bone.name.Contains("Tie");
                         // Deeper bones swing wider and slower. Depth 2 gives limit 28, frequency
                         // 8.3 and damping 0.63. Depth 4 gives limit 34 (capped), frequency 6.2
                         // (floored) and damping 0.70.
-                        joint.Limit = simpleBow ? 32f : Mathf.Min(18f + joint.Depth * 5f, 34f);
-                        joint.Frequency = simpleBow ? 8.2f : Mathf.Max(6.2f, 11f - joint.Depth * 1.35f);
-                        joint.Damping = simpleBow ? 0.48f : Mathf.Min(0.72f, 0.56f + joint.Depth * 0.035f);
+                        joint.Limit = swimSkirt ? 32f : Mathf.Min(18f + joint.Depth * 5f, 34f);
+                        joint.Frequency = swimSkirt ? 8.2f : Mathf.Max(6.2f, 11f - joint.Depth * 1.35f);
+                        joint.Damping = swimSkirt ? 0.48f : Mathf.Min(0.72f, 0.56f + joint.Depth * 0.035f);
                         // Tie bones get 5 more degrees, capped at 39, with lower frequency and
                         // slightly more damping.
                         if (loose) { joint.Limit = Mathf.Min(joint.Limit + 5, 39); joint.Frequency *= 0.85f; joint.Damping += .035f; }
@@ -160,17 +160,17 @@ namespace ZenreVex
                             // This walks up to the topmost bone of the same ribbon branch. Its
                             // parent becomes the anchor the ribbon's rest rotation is measured
                             // against.
-                            joint.Ribbon = true; Transform native = bone; while (native.parent != null && RibbonBranch(native.parent) == branch) native = native.parent;
-                            joint.RibbonAnchor = native.parent; joint.RibbonRest = Quaternion.Inverse(joint.RibbonAnchor.rotation) * bone.rotation;
+                            joint.Ribbon = true; Transform branchRoot = bone; while (branchRoot.parent != null && RibbonBranch(branchRoot.parent) == branch) branchRoot = branchRoot.parent;
+                            joint.RibbonAnchor = branchRoot.parent; joint.RibbonRest = Quaternion.Inverse(joint.RibbonAnchor.rotation) * bone.rotation;
                             bool longTail = branch.StartsWith("Long"); joint.LongTail = longTail;
                             if (longTail)
                             {
                                 // Hem mounting only applies to the named outfit when the branch
                                 // root hangs from a native physics bone. Those tails follow that
                                 // bone instead of the pelvis.
-                                joint.HemMounted = transform.name.Contains("SeashadePasSeul") && native.parent != null && native.parent.name.StartsWith("NativePhysicsBone_");
+                                joint.HemMounted = transform.name.Contains("SeashadePasSeul") && branchRoot.parent != null && branchRoot.parent.name.StartsWith("NativePhysicsBone_");
                                 if (joint.HemMounted) HemMountedTailCount++;
-                                joint.RibbonAnchor = joint.HemMounted ? native.parent : (bool)pelvis ? pelvis : transform;
+                                joint.RibbonAnchor = joint.HemMounted ? branchRoot.parent : pelvis;
                                 joint.RibbonRest = Quaternion.Inverse(joint.RibbonAnchor.rotation) * bone.rotation;
                                 joint.Frequency = Mathf.Max(10.0f, 13.0f - joint.Depth * 0.35f);
                                 joint.Damping = joint.HemMounted ? 1.15f : 1.05f;
@@ -180,7 +180,7 @@ namespace ZenreVex
                             joint.WholeLimit = joint.HemMounted ? 8f : longTail ? (transform.name.Contains("FeatheredMurmurs") ? 12f : 18f) : 30f;
                             // Short ribbon segments loosen with distance from the branch root: 12
                             // degrees at the root, plus 6 per edge, up to 24.
-                            if (!longTail) { int edges = HierarchyDepth(bone) - HierarchyDepth(native); joint.Limit = 12f + Mathf.Min(edges * 6f, 12f); }
+                            if (!longTail) { int edges = HierarchyDepth(bone) - HierarchyDepth(branchRoot); joint.Limit = 12f + Mathf.Min(edges * 6f, 12f); }
                         }
                         if (transform.name.Contains("FeatheredMurmurs") && (bone.name.StartsWith("Skn_L_SkirtC_") || bone.name.StartsWith("Skn_R_SkirtC_") || bone.name.StartsWith("Skn_L_SkirtD_") || bone.name.StartsWith("Skn_R_SkirtD_"))) { joint.Limit = 4f; joint.Frequency = 14f; joint.Damping = 1.2f; }
                         joint.TipPosition = bone.TransformPoint(joint.LocalTip); joint.PreviousPivot = bone.position;
@@ -202,31 +202,31 @@ namespace ZenreVex
                 joint.TipPosition = bone.TransformPoint(joint.LocalTip); joint.PreviousPivot = bone.position;
                 joints.Add(joint); dressJoints.Add(joint); SwimsuitSkirtControlCount++;
             }
-            Transform upper = System.Array.Find(bones, t => t.name == "spine_04.x"); upperSpine = upper;
-            Vector3 localUp = upper ? upper.position - pelvis.position : Vector3.up;
-            if (localUp.sqrMagnitude < 1e-10f) localUp = Vector3.up;
+            upperSpine = System.Array.Find(bones, t => t.name == "spine_04.x");
+            Vector3 spineOffset = upperSpine ? upperSpine.position - pelvis.position : Vector3.up;
+            if (spineOffset.sqrMagnitude < 1e-10f) spineOffset = Vector3.up;
             // drapeUp is the pelvis-local direction toward the upper spine. It is used to measure
             // and undo body tilt when draping.
-            drapeUp = pelvis.InverseTransformDirection(localUp.normalized).normalized;
+            drapeUp = pelvis.InverseTransformDirection(spineOffset.normalized).normalized;
             contacts = GetComponent<WeldariaClothContacts>();
             if (!contacts) contacts = gameObject.AddComponent<WeldariaClothContacts>();
             surface = GetComponent<WeldariaClothSurface>(); if (!surface) surface = gameObject.AddComponent<WeldariaClothSurface>();
             foreach (Joint joint in dressJoints)
             {
                 joint.DrapeRest = Quaternion.Inverse(pelvis.rotation) * joint.Bone.rotation;
-                bool touchDescendant = !joint.Bone.name.StartsWith("Skn_");
+                bool skirtControl = !joint.Bone.name.StartsWith("Skn_");
                 // DrapeFreedom is how much a bone follows world-up instead of the pelvis when the
                 // body tilts (0 to 1). Bones deeper in the chain hang more freely.
-                joint.DrapeFreedom = touchDescendant ? (joint.Depth <= 1 ? 0.35f : joint.Depth <= 4 ? 0.7f : joint.Depth <= 8 ? 0.9f : 1f)
+                joint.DrapeFreedom = skirtControl ? (joint.Depth <= 1 ? 0.35f : joint.Depth <= 4 ? 0.7f : joint.Depth <= 8 ? 0.9f : 1f)
                     : (joint.Depth == 0 ? 0.12f : joint.Depth == 1 ? 0.35f : joint.Depth == 2 ? 0.65f : 1f);
                 if (joint.Knot || joint.Waist) joint.DrapeFreedom = 0f;
-                Transform terminal = joint.Bone; while (terminal.parent && IsDress(terminal.parent)) terminal = terminal.parent;
-                float terminalSetback = Vector3.Dot(terminal.position - pelvis.position, -contacts.BodyForward);
+                Transform chainRoot = joint.Bone; while (chainRoot.parent && IsDress(chainRoot.parent)) chainRoot = chainRoot.parent;
+                float chainRootSetback = Vector3.Dot(chainRoot.position - pelvis.position, -contacts.BodyForward);
                 float endpointSetback = Vector3.Dot(joint.Bone.TransformPoint(joint.LocalTip * .5f) - pelvis.position, -contacts.BodyForward);
                 // A joint counts as rear when its chain root or half-tip sits more than 1.25% of
                 // model scale behind the pelvis, or when it is a long tail. Rear joints are kept
                 // in front of the rear plane.
-                joint.Rear = !joint.Knot && !joint.Waist && (joint.LongTail || terminalSetback > .0125f * contacts.ModelScale || endpointSetback > .0125f * contacts.ModelScale);
+                joint.Rear = !joint.Knot && !joint.Waist && (joint.LongTail || chainRootSetback > .0125f * contacts.ModelScale || endpointSetback > .0125f * contacts.ModelScale);
                 joint.RearPlaneOffset = joint.HemMounted ? .118f : 0f;
                 if (joint.HemMounted)
                 {
@@ -240,7 +240,6 @@ namespace ZenreVex
             // Parents are sorted before children, because each child reads its bone.position after
             // its parent has been rotated this frame.
             dressJoints.Sort((a,b)=>HierarchyDepth(a.Bone).CompareTo(HierarchyDepth(b.Bone)));
-            if (!pelvis) pelvis = transform;
             previousPelvis = pelvis.position; previousPelvisRotation = pelvis.rotation;
             wingJoints.Sort((a,b)=>HierarchyDepth(a.Bone).CompareTo(HierarchyDepth(b.Bone)));
             previousPosition = transform.position; previousRotation = transform.rotation;
@@ -264,11 +263,11 @@ namespace ZenreVex
             // dt is capped at 40 ms so a hitch cannot launch the springs. A paused frame (dt 0) is
             // skipped.
             float dt = Mathf.Min(Time.deltaTime, 0.04f); if (dt <= 0) return;
-            Vector3 pose = transform.position - previousPosition;
+            Vector3 displacement = transform.position - previousPosition;
             // A jump of more than 1.5 m (squared 2.25) or a turn of more than 80 degrees counts as
             // a teleport, and the springs restart from rest.
-            bool reset = first || pose.sqrMagnitude > 2.25f || Quaternion.Angle(previousRotation, transform.rotation) > 80f;
-            Vector3 instantaneous = reset ? Vector3.zero : Vector3.ClampMagnitude(pose / dt, 4f);
+            bool reset = first || displacement.sqrMagnitude > 2.25f || Quaternion.Angle(previousRotation, transform.rotation) > 80f;
+            Vector3 instantaneous = reset ? Vector3.zero : Vector3.ClampMagnitude(displacement / dt, 4f);
             // The root velocity is smoothed exponentially. At 60 fps each frame moves it about 18%
             // toward the new value.
             filteredVelocity = Vector3.Lerp(filteredVelocity, instantaneous, 1f - Mathf.Exp(-dt * 12f));
@@ -361,10 +360,10 @@ namespace ZenreVex
             corrected = false; if (!j.Rear) return direction;
             // The plane runs through the pelvis, shifted by RearPlaneOffset and by how far the
             // evaluated anchor sits from the bone.
-            Vector3 limitedPlane = pelvis.position + rearNormal * (j.RearPlaneOffset * contacts.ModelScale) + (anchor - j.Bone.position);
+            Vector3 planePoint = pelvis.position + rearNormal * (j.RearPlaneOffset * contacts.ModelScale) + (anchor - j.Bone.position);
             // min is the smallest allowed cosine toward rearNormal that keeps the tip 0.002 model
             // units in front of the plane. The 0.9999 cap leaves a nonzero tangent.
-            float min = Mathf.Clamp((-Vector3.Dot(anchor - limitedPlane, rearNormal) - .002f * contacts.ModelScale) / length, -1f, .9999f);
+            float min = Mathf.Clamp((-Vector3.Dot(anchor - planePoint, rearNormal) - .002f * contacts.ModelScale) / length, -1f, .9999f);
             if (Vector3.Dot(direction, rearNormal) < min)
             {
                 Vector3 tangent = Vector3.ProjectOnPlane(direction, rearNormal);
@@ -423,11 +422,11 @@ namespace ZenreVex
             float dt = Time.deltaTime; if (dt <= 0) return;
             // Simulation time is capped at 67 ms. A frame longer than 150 ms resets instead.
             float simDt = Mathf.Min(dt, .067f);
-            Vector3 pelvisError = pelvis.position - previousPelvis;
+            Vector3 pelvisDelta = pelvis.position - previousPelvis;
             // The dress uses its own pelvis-based teleport test: 1.5 m, or 110 degrees of pelvis
             // turn.
-            bool reset = first || dt > .15f || pelvisError.sqrMagnitude > 2.25f || Quaternion.Angle(previousPelvisRotation, pelvis.rotation) > 110f;
-            Vector3 pelvisVelocity = reset ? Vector3.zero : Vector3.ClampMagnitude(pelvisError / simDt, 10f);
+            bool reset = first || dt > .15f || pelvisDelta.sqrMagnitude > 2.25f || Quaternion.Angle(previousPelvisRotation, pelvis.rotation) > 110f;
+            Vector3 pelvisVelocity = reset ? Vector3.zero : Vector3.ClampMagnitude(pelvisDelta / simDt, 10f);
             previousPelvis = pelvis.position; previousPelvisRotation = pelvis.rotation;
             float frameMax = 0f, frameSpeed = 0f, frameRibbon = 0f;
             MaxRearPlaneViolation = 0f; MaxHemMountedTailSwing = 0f;
@@ -469,7 +468,7 @@ namespace ZenreVex
                 Vector3 previousAnchor = joint.PreviousPivot;
                 // Anchor velocity is capped at 12 per second. Velocity relative to it is what gets
                 // damped.
-                Vector3 local = Vector3.ClampMagnitude((anchor - previousAnchor) / simDt, 12f);
+                Vector3 anchorVelocity = Vector3.ClampMagnitude((anchor - previousAnchor) / simDt, 12f);
                 // Substeps are at most 5 ms, so a capped 67 ms frame runs 14 steps. The anchor is
                 // interpolated across them.
                 int steps = Mathf.Max(1, Mathf.CeilToInt(simDt / .005f)); float h = simDt / steps;
@@ -478,8 +477,8 @@ namespace ZenreVex
                     Vector3 subs = Vector3.Lerp(previousAnchor, anchor, (i + 1f) / steps);
                     // Pulls the tip toward anchor plus rest, damps velocity relative to the moving
                     // anchor, and adds a drag against pelvis motion that scales with length.
-                    Vector3 guide = (subs + restVector - joint.TipPosition) * (joint.Frequency * joint.Frequency) - (joint.TipVelocity - local) * (2f * joint.Damping * joint.Frequency) - pelvisVelocity * (length * joint.Frequency * .11f);
-                    joint.TipVelocity += guide * h; joint.TipPosition += joint.TipVelocity * h;
+                    Vector3 acceleration = (subs + restVector - joint.TipPosition) * (joint.Frequency * joint.Frequency) - (joint.TipVelocity - anchorVelocity) * (2f * joint.Damping * joint.Frequency) - pelvisVelocity * (length * joint.Frequency * .11f);
+                    joint.TipVelocity += acceleration * h; joint.TipPosition += joint.TipVelocity * h;
                     Vector3 releasedDelta = joint.TipPosition - subs;
                     Vector3 releasedDirection = releasedDelta.sqrMagnitude > 1e-12f ? releasedDelta.normalized : bindDirection;
                     bool clamped = Vector3.Angle(bindDirection, releasedDirection) > (joint.LongTail ? joint.WholeLimit : joint.Limit);
@@ -526,7 +525,7 @@ namespace ZenreVex
                     if (joint.Rear) MaxRearPlaneViolation = Mathf.Max(MaxRearPlaneViolation, Mathf.Max(0, -Vector3.Dot(joint.TipPosition - (pelvis.position + rearNormal*(joint.RearPlaneOffset*contacts.ModelScale) + (subs - anchor)), rearNormal) / contacts.ModelScale - .002f));
                     // Removes velocity along the segment, because length is fixed by the direction
                     // step.
-                    Vector3 projectedVelocity = Vector3.ProjectOnPlane(joint.TipVelocity-local, releasedDirection);
+                    Vector3 projectedVelocity = Vector3.ProjectOnPlane(joint.TipVelocity-anchorVelocity, releasedDirection);
                     if (contacts && contactBlocked) projectedVelocity = Vector3.ProjectOnPlane(contacts.FilterVelocity(subs, joint.TipPosition, projectedVelocity), releasedDirection);
                     if (clamped)
                     {
@@ -542,16 +541,16 @@ namespace ZenreVex
                     }
                     if (rear)
                     {
-                        Vector3 limitedPlane = Vector3.ProjectOnPlane(rearNormal, releasedDirection).normalized;
-                        float towardPlane = Vector3.Dot(projectedVelocity, limitedPlane);
+                        Vector3 awayFromPlane = Vector3.ProjectOnPlane(rearNormal, releasedDirection).normalized;
+                        float towardPlane = Vector3.Dot(projectedVelocity, awayFromPlane);
                         // Velocity toward the rear plane is removed so the tip does not keep
                         // pressing into it.
-                        if (towardPlane < 0f) projectedVelocity -= limitedPlane * towardPlane;
+                        if (towardPlane < 0f) projectedVelocity -= awayFromPlane * towardPlane;
                     }
                     // Tip speed is capped at 4 lengths per second for long tails and 12 for other
                     // joints.
                     projectedVelocity = Vector3.ClampMagnitude(projectedVelocity, length * (joint.LongTail ? 4f : 12f));
-                    joint.TipVelocity = local + projectedVelocity;
+                    joint.TipVelocity = anchorVelocity + projectedVelocity;
                 }
                 Vector3 released = (joint.TipPosition - anchor).normalized; Quaternion change = SwingBetween(joint.Ribbon ? previousDirection : bindDirection, released);
                 // The bone is rotated from the bound pose by the simulated swing. Applied is kept
@@ -559,7 +558,7 @@ namespace ZenreVex
                 bone.rotation = change * bind; joint.Applied = bone.localRotation; joint.PreviousPivot = anchor;
                 frameMax = Mathf.Max(frameMax, Vector3.Angle(bindDirection, released));
                 if (joint.HemMounted) MaxHemMountedTailSwing = Mathf.Max(MaxHemMountedTailSwing, Vector3.Angle(bindDirection, released));
-                frameSpeed = Mathf.Max(frameSpeed, (joint.TipVelocity-local).magnitude);
+                frameSpeed = Mathf.Max(frameSpeed, (joint.TipVelocity-anchorVelocity).magnitude);
                 if (joint.Ribbon) frameRibbon = Mathf.Max(frameRibbon, Vector3.Angle(previousDirection, released));
             }
             // These diagnostics hold per-frame maxima, not all-time peaks.
