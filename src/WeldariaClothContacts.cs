@@ -142,11 +142,11 @@ namespace ZenreVex
             // instead of creating new ones.
             string childName = "_WeldariaBodyContact_" + name;
             Transform child = transform.Find(childName);
-            GameObject gameObject = child ? child.gameObject : new GameObject(childName);
-            gameObject.layer = 2; // Unity's standard Ignore Raycast layer.
-            if (!child) gameObject.transform.SetParent(transform, false);
-            CapsuleCollider collider = gameObject.GetComponent<CapsuleCollider>();
-            if (!collider) collider = gameObject.AddComponent<CapsuleCollider>();
+            GameObject contactObject = child ? child.gameObject : new GameObject(childName);
+            contactObject.layer = 2; // Unity's standard Ignore Raycast layer.
+            if (!child) contactObject.transform.SetParent(transform, false);
+            CapsuleCollider collider = contactObject.GetComponent<CapsuleCollider>();
+            if (!collider) collider = contactObject.AddComponent<CapsuleCollider>();
             // Direction 1 is the Y axis; Refresh rotates local Y onto the segment.
             collider.direction = 1;
             collider.center = Vector3.zero;
@@ -233,7 +233,7 @@ namespace ZenreVex
             ActiveColliderCount = active;
         }
 
-        private static Vector3 ClosestAxis(Vector3 point, Vector3 a, Vector3 b)
+        private static Vector3 ClosestPointOnAxis(Vector3 point, Vector3 a, Vector3 b)
         {
             Vector3 ab = b - a;
             float lengthSquared = ab.sqrMagnitude;
@@ -297,12 +297,12 @@ namespace ZenreVex
         {
             NarrowPhaseTests++;
             float segmentDistance = SegmentDistance(anchor, tip, v.A, v.B, out _, out body, out t);
-            float anchorLine = Vector3.Distance(anchor, ClosestAxis(anchor, v.A, v.B));
-            float anchorDistance = Mathf.Max(0f, v.WorldRadius - anchorLine);
+            float anchorDistance = Vector3.Distance(anchor, ClosestPointOnAxis(anchor, v.A, v.B));
+            float anchorDepth = Mathf.Max(0f, v.WorldRadius - anchorDistance);
             // Depth is reduced by how deep the anchor already sits, so a segment rooted inside a
             // capsule is scored only by how much deeper its tip goes. Example: radius 0.1, anchor
             // 0.06 from the axis, segment distance 0.05 gives 0.1 - 0.05 - 0.04 = 0.01.
-            return Mathf.Max(0f, v.WorldRadius - segmentDistance - anchorDistance);
+            return Mathf.Max(0f, v.WorldRadius - segmentDistance - anchorDepth);
         }
 
         public Vector3 Constrain(Vector3 anchor, float length, Vector3 direction, Vector3 preferred)
@@ -372,7 +372,7 @@ namespace ZenreVex
                             : index == 1 ? transform.up : index == 2 ? -transform.up
                             : index == 3 ? transform.right : index == 4 ? -transform.right
                             : index == 5 ? transform.forward : index == 6 ? -transform.forward
-                            : (anchor - ClosestAxis(anchor, volumes[index - 7].A, volumes[index - 7].B));
+                            : (anchor - ClosestPointOnAxis(anchor, volumes[index - 7].A, volumes[index - 7].B));
                         if (candidate.sqrMagnitude < 1e-12f) continue;
                         candidate.Normalize();
                         float candidatePenetration = MeasurePenetration(anchor, anchor + candidate * length);
@@ -464,7 +464,7 @@ namespace ZenreVex
             {
                 if (!Overlap(point, point, volume)) continue;
                 float allowed = volume.WorldRadius;
-                float distance = Vector3.Distance(point, ClosestAxis(point, volume.A, volume.B));
+                float distance = Vector3.Distance(point, ClosestPointOnAxis(point, volume.A, volume.B));
                 // The result is depth divided by scale, and can be negative inside the bounding
                 // box but outside the radius before the final clamp.
                 maximum = Mathf.Max(maximum, (allowed - distance) / modelScale);
@@ -543,7 +543,7 @@ namespace ZenreVex
                 bool projected = false;
                 foreach (var volume in volumes)
                 {
-                    Vector3 closest = ClosestAxis(current, volume.A, volume.B);
+                    Vector3 closest = ClosestPointOnAxis(current, volume.A, volume.B);
                     Vector3 delta = current - closest;
                     float distanceSquared = delta.sqrMagnitude;
                     if (distanceSquared >= volume.WorldRadius * volume.WorldRadius) continue;
@@ -662,8 +662,8 @@ namespace ZenreVex
             {
                 // Skipped when the anchor itself is inside the capsule, since no outward normal at
                 // the tip would be meaningful there.
-                if (Vector3.Distance(anchor, ClosestAxis(anchor, v.A, v.B)) < v.WorldRadius - 0.00002f * modelScale) continue;
-                Vector3 outward = tip - ClosestAxis(tip, v.A, v.B);
+                if (Vector3.Distance(anchor, ClosestPointOnAxis(anchor, v.A, v.B)) < v.WorldRadius - 0.00002f * modelScale) continue;
+                Vector3 outward = tip - ClosestPointOnAxis(tip, v.A, v.B);
                 float len = outward.magnitude;
                 // Near the surface, remove the velocity component pointing into the capsule.
                 if (len > v.WorldRadius + 0.003f * modelScale || len < 1e-8f) continue;

@@ -9,7 +9,7 @@ namespace ZenreVex
     [DisallowMultipleComponent]
     public sealed class WeldariaClothSurface : MonoBehaviour
     {
-        private static readonly int Count = Shader.PropertyToID("_WeldariaContactCount");
+        private static readonly int ContactCountId = Shader.PropertyToID("_WeldariaContactCount");
         WeldariaClothContacts contacts;
         public int SurfaceVertexCount => 0;
         public int AddedContactVertices => 0;
@@ -31,7 +31,7 @@ namespace ZenreVex
                 // Reads the existing block first so other per-renderer overrides survive; only the
                 // count is replaced.
                 renderer.GetPropertyBlock(block);
-                block.SetFloat(Count, 0f);
+                block.SetFloat(ContactCountId, 0f);
                 renderer.SetPropertyBlock(block);
             }
         }

@@ -19,13 +19,13 @@ namespace ZenreVex
                 }
 
             MaterialPropertyBlock block = new MaterialPropertyBlock();
-            int count = Shader.PropertyToID("_WeldariaContactCount");
+            int contactCountId = Shader.PropertyToID("_WeldariaContactCount");
             foreach (SkinnedMeshRenderer renderer in
                      model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 // Read first so other values already in the renderer's block are kept.
                 renderer.GetPropertyBlock(block);
-                block.SetFloat(count, 0f);
+                block.SetFloat(contactCountId, 0f);
                 renderer.SetPropertyBlock(block);
                 if (renderer.sharedMesh)
                     for (int index = 0; index < renderer.sharedMesh.blendShapeCount; index++)

@@ -35,7 +35,7 @@ namespace ZenreVex
         }
         Vector3 Direction()
         {
-            return hip.InverseTransformDirection((knee.position - thigh.position)).normalized;
+            return hip.InverseTransformDirection(knee.position - thigh.position).normalized;
         }
         /// <summary>
         /// Also driven from the pose patch; a second call in one frame just rewrites the same
