@@ -63,7 +63,7 @@ public sealed class WeldariaLegacyWingMotion : MonoBehaviour
             foreach (Joint j in joints) j.Bone.localRotation = j.Applied;
             return;
         }
-        bool initialize = lastFrame < 0;
+        bool first = lastFrame < 0;
         lastFrame = Time.frameCount;
         // dt is capped at 0.04 so a long frame cannot inject a large impulse.
         float dt = Mathf.Min(Time.deltaTime, 0.04f);
@@ -71,7 +71,7 @@ public sealed class WeldariaLegacyWingMotion : MonoBehaviour
         Vector3 displacement = transform.position - previousPosition;
         // A jump of more than 1.5 units or a turn of more than 80 degrees counts as a teleport. In
         // that case the springs reset and do not whip.
-        bool teleport = initialize || displacement.sqrMagnitude > 1.5f * 1.5f ||
+        bool teleport = first || displacement.sqrMagnitude > 1.5f * 1.5f ||
                         Quaternion.Angle(previousRotation, transform.rotation) > 80f;
         Vector3 velocity = teleport ? Vector3.zero : Vector3.ClampMagnitude(displacement / dt, 4f);
         filteredVelocity = Vector3.Lerp(filteredVelocity, velocity, 1f - Mathf.Exp(-dt * 12f));

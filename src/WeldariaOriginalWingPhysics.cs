@@ -46,7 +46,7 @@ public sealed class WeldariaOriginalWingPhysics : MonoBehaviour
         if (initialized) return;
         // Throws if the object name contains none of these ids.
         var id = new[] { "FeatheredMurmurs", "MoonlightWhispers", "SeashadePasSeul" }.First(x => name.Contains(x));
-        var a = SourceData(id);
+        var data = SourceData(id);
         // With duplicate bone names, the first one in hierarchy order wins. A bone missing from
         // this map throws below.
         var bones = GetComponentsInChildren<Transform>(true).GroupBy(t => t.name).ToDictionary(g => g.Key, g => g.First());
@@ -57,10 +57,10 @@ public sealed class WeldariaOriginalWingPhysics : MonoBehaviour
         simulation = scene.GetPhysicsScene();
         container = new GameObject("Wing source rigid bodies");
         SceneManager.MoveGameObjectToScene(container, scene);
-        bodies = new Body[a.bodies.Length];
+        bodies = new Body[data.bodies.Length];
         for (var i = 0; i < bodies.Length; i++)
         {
-            var d = a.bodies[i];
+            var d = data.bodies[i];
             var bone = bones[d.bone];
             var go = new GameObject(d.bone);
             go.transform.SetParent(container.transform);
@@ -84,21 +84,21 @@ public sealed class WeldariaOriginalWingPhysics : MonoBehaviour
             rb.maxAngularVelocity = 30;
             bodies[i] = new Body { Data = d, Bone = bone, Rb = rb, RestPosition = bone.localPosition, Rest = bone.localRotation, Applied = bone.localRotation, Wing = d.bone.Contains("WingA_") };
         }
-        links = a.joints.Where(d => d.b >= 0).Select(d =>
+        links = data.joints.Where(d => d.b >= 0).Select(d =>
         {
-            var left = bodies[d.a];
-            var right = bodies[d.b];
-            var p = right.Bone.TransformPoint(d.offset);
-            var q = right.Bone.rotation * d.rotation;
+            var bodyA = bodies[d.a];
+            var bodyB = bodies[d.b];
+            var p = bodyB.Bone.TransformPoint(d.offset);
+            var q = bodyB.Bone.rotation * d.rotation;
             // Each frame is the joint frame expressed in that body's local space, taken at the
             // setup pose.
-            var link = new Link { Data = d, A = left, B = right, FrameA = Quaternion.Inverse(left.Rb.rotation) * q, FrameB = Quaternion.Inverse(right.Rb.rotation) * q };
-            if (d.b < 0 || right.Data.mode == 0) return link;
-            var joint = right.Rb.gameObject.AddComponent<ConfigurableJoint>();
-            joint.connectedBody = left.Rb;
+            var link = new Link { Data = d, A = bodyA, B = bodyB, FrameA = Quaternion.Inverse(bodyA.Rb.rotation) * q, FrameB = Quaternion.Inverse(bodyB.Rb.rotation) * q };
+            if (bodyB.Data.mode == 0) return link;
+            var joint = bodyB.Rb.gameObject.AddComponent<ConfigurableJoint>();
+            joint.connectedBody = bodyA.Rb;
             joint.autoConfigureConnectedAnchor = false;
-            joint.anchor = right.Rb.transform.InverseTransformPoint(p);
-            joint.connectedAnchor = left.Rb.transform.InverseTransformPoint(p);
+            joint.anchor = bodyB.Rb.transform.InverseTransformPoint(p);
+            joint.connectedAnchor = bodyA.Rb.transform.InverseTransformPoint(p);
             joint.axis = link.FrameB * Vector3.right;
             joint.secondaryAxis = link.FrameB * Vector3.forward;
             joint.xMotion = joint.yMotion = joint.zMotion = ConfigurableJointMotion.Locked;
@@ -147,7 +147,7 @@ public sealed class WeldariaOriginalWingPhysics : MonoBehaviour
         if (lastFrame == Time.frameCount) { ApplyPose(); return; }
         lastFrame = Time.frameCount;
         previousPosition = transform.position;
-        var watch = System.Diagnostics.Stopwatch.GetTimestamp();
+        var start = System.Diagnostics.Stopwatch.GetTimestamp();
         // Wing bones go back to rest first, so the kinematic bodies below are placed from the rest
         // pose rather than last frame's result.
         foreach (var b in bodies) if (b.Wing) b.Bone.localRotation = b.Rest;
@@ -193,7 +193,7 @@ public sealed class WeldariaOriginalWingPhysics : MonoBehaviour
         // Mode 2 bodies keep their simulated rotation but are pinned to the bone position.
         foreach (var b in bodies) if (b.Data.mode == 2) b.Rb.position = b.Bone.TransformPoint(b.Data.offset);
         // This timing excludes the reset and same-frame paths.
-        LastMilliseconds = (float)((System.Diagnostics.Stopwatch.GetTimestamp() - watch) * 1000d / System.Diagnostics.Stopwatch.Frequency);
+        LastMilliseconds = (float)((System.Diagnostics.Stopwatch.GetTimestamp() - start) * 1000d / System.Diagnostics.Stopwatch.Frequency);
     }
     void ApplyPose() { foreach (var b in bodies) if (b.Wing) b.Bone.localRotation = b.Applied; }
     public void ResetPose()

@@ -281,22 +281,22 @@ namespace ZenreVex
 
                 foreach (char branch in new char[] { 'A', 'B', 'C', 'D', 'E', 'F' })
                 {
-                    string target = prefix + "Yu" + branch + "_";
+                    string branchPrefix = prefix + "Yu" + branch + "_";
                     // Ordinal name sort makes chain[0] the branch root and the last element its
                     // tip.
-                    var chain = poses.Values.Where(p => p.Bone.name.StartsWith(target))
+                    var chain = poses.Values.Where(p => p.Bone.name.StartsWith(branchPrefix))
                         .OrderBy(p => p.Bone.name, StringComparer.Ordinal).ToArray();
                     Vector3 root = chain[0].Position;
-                    float distance = Closest(root, path, arc);
+                    float arcPosition = Closest(root, path, arc);
                     int segment = 0;
-                    while (segment < path.Length - 2 && distance > arc[segment + 1]) segment++;
-                    Vector3 child = Vector3.Lerp(path[segment], path[segment + 1],
-                        Mathf.InverseLerp(arc[segment], arc[segment + 1], distance));
+                    while (segment < path.Length - 2 && arcPosition > arc[segment + 1]) segment++;
+                    Vector3 pathPoint = Vector3.Lerp(path[segment], path[segment + 1],
+                        Mathf.InverseLerp(arc[segment], arc[segment + 1], arcPosition));
                     Quaternion sourceTurn = Quaternion.FromToRotation(
-                        SourceTangent(distance, path, arc), Tangent(distance, sign));
+                        SourceTangent(arcPosition, path, arc), Tangent(arcPosition, sign));
                     // The root keeps its offset from the main path, turned with the path's change
                     // in direction.
-                    Vector3 rootTarget = Curve(distance, sign) + sourceTurn * (root - child);
+                    Vector3 rootTarget = Curve(arcPosition, sign) + sourceTurn * (root - pathPoint);
                     Vector3 currentAxis = chain[chain.Length - 1].Position - root;
                     // Each branch is aimed nearly straight down, with branch A spread slightly
                     // wider.

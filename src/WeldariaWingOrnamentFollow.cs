@@ -43,8 +43,8 @@ public static class WeldariaWingOrnamentFollow
     }
     public static int Apply(GameObject model, SkinnedMeshRenderer body)
     {
-        var ornament = model.GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault(r=>r.name=="SeashadePasSeul_Wings");
-        if(!ornament || !body)return 0;
+        var wings = model.GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault(r=>r.name=="SeashadePasSeul_Wings");
+        if(!wings || !body)return 0;
         Mesh bm = body.sharedMesh; Vector3[] bv=bm.vertices, bn=bm.normals; Vector4[] bt=bm.tangents; BoneWeight[] bw=bm.boneWeights;
         Color[] bc=bm.colors;
         bool[] skin = new bool[bv.Length];
@@ -53,14 +53,14 @@ public static class WeldariaWingOrnamentFollow
         for(int s=0;s<bm.subMeshCount;s++) if(body.sharedMaterials[s].name.StartsWith("SeashadePasSeul_Body_29")) foreach(int i in bm.GetTriangles(s)) skin[i]=true;
         Matrix4x4 toRoot=model.transform.worldToLocalMatrix;
         var boneList=body.bones.ToList(); var bindList=bm.bindposes.ToList();
-        // Root-space skinning frame per body bone; ornament bones appended below extend this list
+        // Root-space skinning frame per body bone; wing bones appended below extend this list
         // in the same order as boneList and bindList.
         List<Matrix4x4> frames=boneList.Select((b,i)=>toRoot*b.localToWorldMatrix*bindList[i]).ToList();
-        int[] attachments=new int[ornament.bones.Length];
-        // Maps each ornament bone to a body bone slot, appending missing ones with a bindpose
+        int[] attachments=new int[wings.bones.Length];
+        // Maps each wing bone to a body bone slot, appending missing ones with a bindpose
         // taken from the current pose so they start with no offset.
-        for(int i=0;i<attachments.Length;i++){int n=boneList.IndexOf(ornament.bones[i]); if(n<0){n=boneList.Count; Matrix4x4 bp=ornament.bones[i].worldToLocalMatrix*body.localToWorldMatrix; boneList.Add(ornament.bones[i]); bindList.Add(bp); frames.Add(toRoot*ornament.bones[i].localToWorldMatrix*bp);} attachments[i]=n;}
-        Mesh wm=ornament.sharedMesh; var wf=ornament.bones.Select((b,i)=>toRoot*b.localToWorldMatrix*wm.bindposes[i]).ToArray();
+        for(int i=0;i<attachments.Length;i++){int n=boneList.IndexOf(wings.bones[i]); if(n<0){n=boneList.Count; Matrix4x4 bp=wings.bones[i].worldToLocalMatrix*body.localToWorldMatrix; boneList.Add(wings.bones[i]); bindList.Add(bp); frames.Add(toRoot*wings.bones[i].localToWorldMatrix*bp);} attachments[i]=n;}
+        Mesh wm=wings.sharedMesh; var wf=wings.bones.Select((b,i)=>toRoot*b.localToWorldMatrix*wm.bindposes[i]).ToArray();
         Vector3[] wv=wm.vertices; BoneWeight[] ww=wm.boneWeights;
         Vector3[] wp=wv.Select((p,i)=>Skin(ww[i],wf).MultiplyPoint3x4(p)).ToArray();
         int[] wt=wm.triangles; var upperWing=new List<int>();
@@ -92,7 +92,7 @@ public static class WeldariaWingOrnamentFollow
             Matrix4x4 inv=Skin(nw,frames).inverse; bv[i]=inv.MultiplyPoint3x4(world); if(bn.Length==bv.Length)bn[i]=inv.MultiplyVector(b.MultiplyVector(bn[i])).normalized; if(bt.Length==bv.Length){var t=bt[i];var tn=inv.MultiplyVector(b.MultiplyVector(new Vector3(t.x,t.y,t.z))).normalized;bt[i]=new Vector4(tn.x,tn.y,tn.z,t.w);} bw[i]=nw; changed++;
         }
         // Bone4 makes sure all four blended influences are used.
-        bm.vertices=bv; if(bn.Length==bv.Length)bm.normals=bn; if(bt.Length==bv.Length)bm.tangents=bt; bm.boneWeights=bw; bm.bindposes=bindList.ToArray(); body.bones=boneList.ToArray(); body.quality=SkinQuality.Bone4; ornament.quality=SkinQuality.Bone4; bm.RecalculateBounds();
+        bm.vertices=bv; if(bn.Length==bv.Length)bm.normals=bn; if(bt.Length==bv.Length)bm.tangents=bt; bm.boneWeights=bw; bm.bindposes=bindList.ToArray(); body.bones=boneList.ToArray(); body.quality=SkinQuality.Bone4; wings.quality=SkinQuality.Bone4; bm.RecalculateBounds();
         return changed;
     }
 }

@@ -19,12 +19,12 @@ public sealed class WeldariaWingRestPose : MonoBehaviour
     /// </summary>
     public static void Capture(GameObject model)
     {
-        var guard = model.GetComponent<WeldariaWingRestPose>();
-        if (!guard) guard = model.AddComponent<WeldariaWingRestPose>();
-        guard.Bones = model.GetComponentsInChildren<Transform>(true)
+        var pose = model.GetComponent<WeldariaWingRestPose>();
+        if (!pose) pose = model.AddComponent<WeldariaWingRestPose>();
+        pose.Bones = model.GetComponentsInChildren<Transform>(true)
             .Where(t => t.name.StartsWith("Skn_") && t.name.Contains("_WingA_")).ToArray();
-        guard.Positions = guard.Bones.Select(t => t.localPosition).ToArray();
-        guard.Rotations = guard.Bones.Select(t => t.localRotation).ToArray();
+        pose.Positions = pose.Bones.Select(t => t.localPosition).ToArray();
+        pose.Rotations = pose.Bones.Select(t => t.localRotation).ToArray();
     }
     /// <summary>
     /// Runs before the other components because of the early execution order, so they start from
