@@ -217,7 +217,7 @@ namespace ZenreVex
             foreach (string method in new string[] { "Update", "LateUpdate" })
             {
                 harmony.Patch(AccessTools.Method(typeof(PlayerControllerB), method),
-                    prefix: new HarmonyMethod(typeof(WeldariaPlayerHeight), "BeforePose") { priority = 800 },
+                    prefix: new HarmonyMethod(typeof(WeldariaPlayerHeight), "BeforePose") { priority = Priority.First },
                     postfix: new HarmonyMethod(typeof(WeldariaPlayerHeight), "AfterPose"));
             }
 
@@ -228,11 +228,11 @@ namespace ZenreVex
                 "SpawnPlayerAnimation", "TeleportPlayer" })
             {
                 harmony.Patch(AccessTools.Method(typeof(PlayerControllerB), method),
-                    prefix: new HarmonyMethod(typeof(WeldariaPlayerHeight), "BeforePose") { priority = 800 });
+                    prefix: new HarmonyMethod(typeof(WeldariaPlayerHeight), "BeforePose") { priority = Priority.First });
             }
 
             harmony.Patch(AccessTools.Method(typeof(BodyReplacementBase), "OnDestroy"),
-                prefix: new HarmonyMethod(typeof(WeldariaPlayerHeight), "BeforeBodyRemoved") { priority = 800 });
+                prefix: new HarmonyMethod(typeof(WeldariaPlayerHeight), "BeforeBodyRemoved") { priority = Priority.First });
         }
 
         private static void BeforePose(PlayerControllerB __instance)

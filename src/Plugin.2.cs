@@ -69,7 +69,7 @@ namespace ZenreVex {
     WeldariaSkinSeams.Apply(source);
     var layout=source.GetComponent<WeldariaMotionLayout>();
     Vector3 before=layout.WorldLocalScale;
-    WeldariaAdventScale.Prepare(source);
+    WeldariaHeightScale.Prepare(source);
     // rootScale is scaled by the same ratio as the world scale change; for example a width going
     // from 1 to 1.1 multiplies rootScale by 1.1.
     source.GetComponent<ModelReplacement.AvatarBodyUpdater.OffsetBuilder>().rootScale*=layout.WorldLocalScale.x/before.x;

@@ -33,17 +33,17 @@ namespace ZenreVex
                 Directory.CreateDirectory(directory);
                 CachePath = Path.Combine(
                     directory,
-                    "7ed7f5ad4557b70f83f8a24a742d074f1392756ce324357fd47fb02c939a54bb.bundle");
+                    PackedSHA256 + ".bundle");
                 // The nonce gives each instance its own staging files, so concurrent loads do not
                 // collide on CreateNew. Only the final cache name is shared.
                 string nonce = Guid.NewGuid().ToString("N");
                 packedPath = Path.Combine(
                     directory,
-                    "7ed7f5ad4557b70f83f8a24a742d074f1392756ce324357fd47fb02c939a54bb." +
+                    PackedSHA256 + "." +
                     nonce + ".packed");
                 pendingPath = Path.Combine(
                     directory,
-                    "7ed7f5ad4557b70f83f8a24a742d074f1392756ce324357fd47fb02c939a54bb." +
+                    PackedSHA256 + "." +
                     nonce + ".pending");
                 return true;
             }
@@ -218,8 +218,7 @@ namespace ZenreVex
             }
             try
             {
-            bool prepared = Prepare(directory);
-            if (prepared)
+            if (Prepare(directory))
             {
                 if (File.Exists(CachePath))
                 {

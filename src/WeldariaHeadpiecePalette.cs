@@ -5,7 +5,7 @@ namespace ZenreVex;
 
 public static class WeldariaHeadpiecePalette
 {
-    private static readonly string[] Colors = { "_BaseColor", "_Color" };
+    private static readonly string[] ColorProperties = { "_BaseColor", "_Color" };
 
     /// <summary>Headpiece materials take the colour of the wings' first material, so the headpiece shows the wing palette.</summary>
     public static void Apply(GameObject model)
@@ -20,7 +20,7 @@ public static class WeldariaHeadpiecePalette
         {
             if (!material || material == source || !material.name.Contains("_Headpiece") || !visited.Add(material)) continue;
             // Each colour is copied only where both materials have it.
-            foreach (string property in Colors)
+            foreach (string property in ColorProperties)
                 if (source.HasProperty(property) && material.HasProperty(property))
                     material.SetColor(property, source.GetColor(property));
         }

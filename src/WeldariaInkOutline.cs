@@ -58,22 +58,22 @@ public sealed class WeldariaInkOutline : MonoBehaviour
             // never nested or duplicated.
             if (r.name.StartsWith("ZZZ Ink") || r.name.Contains("_Sheer_") || !HasGeometry(r)) continue;
             var t = r.transform.Find("ZZZ Ink");
-            var i = t ? t.GetComponent<SkinnedMeshRenderer>() : new GameObject("ZZZ Ink").AddComponent<SkinnedMeshRenderer>();
-            i.transform.SetParent(r.transform, false);
-            i.transform.localPosition = Vector3.zero;
-            i.transform.localRotation = Quaternion.identity;
-            i.transform.localScale = Vector3.one;
+            var ink = t ? t.GetComponent<SkinnedMeshRenderer>() : new GameObject("ZZZ Ink").AddComponent<SkinnedMeshRenderer>();
+            ink.transform.SetParent(r.transform, false);
+            ink.transform.localPosition = Vector3.zero;
+            ink.transform.localRotation = Quaternion.identity;
+            ink.transform.localScale = Vector3.one;
             // Sharing the bone array lets the ink deform exactly with the source, with no extra
             // skinning setup.
-            i.bones = r.bones;
-            i.rootBone = r.rootBone;
-            i.updateWhenOffscreen = r.updateWhenOffscreen;
-            i.quality = r.quality;
-            i.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            i.receiveShadows = false;
-            i.lightProbeUsage = LightProbeUsage.Off;
-            i.reflectionProbeUsage = ReflectionProbeUsage.Off;
-            var pair = new Pair { Source = r, Ink = i };
+            ink.bones = r.bones;
+            ink.rootBone = r.rootBone;
+            ink.updateWhenOffscreen = r.updateWhenOffscreen;
+            ink.quality = r.quality;
+            ink.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            ink.receiveShadows = false;
+            ink.lightProbeUsage = LightProbeUsage.Off;
+            ink.reflectionProbeUsage = ReflectionProbeUsage.Off;
+            var pair = new Pair { Source = r, Ink = ink };
             pairs.Add(pair);
             Build(pair);
         }

@@ -7,7 +7,7 @@ public sealed class WeldariaMotionLayout : MonoBehaviour
     {
         // Preparation runs before the layout scale, so the layout's value is the one that is
         // finally kept.
-        WeldariaAdventScale.Prepare(model);
+        WeldariaHeightScale.Prepare(model);
         var layout = model.GetComponent<WeldariaMotionLayout>();
         // Scales with a zero or negative component are ignored, which prevents a collapsed or
         // mirrored model.

@@ -23,8 +23,7 @@ public class WeldariaVeil : MonoBehaviour {
 	void LateUpdate() {
 		if (!Player) return;
 		// Players with no entry default to a visible veil.
-		bool v = !Veils.TryGetValue(Player.OwnerClientId, out bool b) || b;
-		SetVisible(v);
+		SetVisible(!Veils.TryGetValue(Player.OwnerClientId, out bool b) || b);
 	}
 
 	/// <summary>

@@ -105,7 +105,7 @@ namespace ZenreVex.Tests
             // The scale is measured in the root's own space: again, or on a scaled copy, the same value.
             var layout = prefab.GetComponent<WeldariaMotionLayout>();
             var scale = layout.WorldLocalScale;
-            WeldariaAdventScale.Prepare(prefab);
+            WeldariaHeightScale.Prepare(prefab);
             Assert.Equal(scale, layout.WorldLocalScale);
             var copy = Object.Instantiate(prefab);
             copy.transform.localScale = Vector3.one * 3f;

@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 namespace ZenreVex;
 
-public static class WeldariaAdventScale
+public static class WeldariaHeightScale
 {
     /// <summary>
     /// Sets the layout's world scale to the uniform scale at which the model stands HeightCm tall.
