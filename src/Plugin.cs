@@ -118,8 +118,7 @@ namespace ZenreVex {
    if(!manager||!manager.IsListening)return;
    using(var writer=new FastBufferWriter(9,Allocator.Temp)){
     writer.WriteValueSafe(owner);
-    byte v=(byte)(value?1:0);
-    writer.WriteValueSafe(v);
+    writer.WriteValueSafe((byte)(value?1:0));
     if(manager.IsServer){
      // The server sends to every client except itself, since its own state is already in the
      // table.

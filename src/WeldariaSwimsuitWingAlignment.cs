@@ -117,15 +117,15 @@ public static class WeldariaSwimsuitWingAlignment {
             // The mapped position is pulled back through the inverse blended skin into bind space,
             // so skinning later reproduces it.
             vertices[i] = inverse.MultiplyPoint3x4(mapped);
-            var worldNormal = skin.MultiplyVector(normals[i]);
+            var posedNormal = skin.MultiplyVector(normals[i]);
             // Normals use the inverse transpose of the Jacobian so they stay perpendicular to the
             // deformed surface.
-            normals[i] = inverse.MultiplyVector(mapping.inverse.transpose.MultiplyVector(worldNormal)).normalized;
+            normals[i] = inverse.MultiplyVector(mapping.inverse.transpose.MultiplyVector(posedNormal)).normalized;
             if (tangents.Length == vertices.Length) {
                 var t = tangents[i];
-                var worldTangent = inverse.MultiplyVector(mapping.MultiplyVector(skin.MultiplyVector(
+                var mappedTangent = inverse.MultiplyVector(mapping.MultiplyVector(skin.MultiplyVector(
                     new Vector3(t.x, t.y, t.z)))).normalized;
-                tangents[i] = new Vector4(worldTangent.x, worldTangent.y, worldTangent.z, t.w);
+                tangents[i] = new Vector4(mappedTangent.x, mappedTangent.y, mappedTangent.z, t.w);
             }
         }
 
